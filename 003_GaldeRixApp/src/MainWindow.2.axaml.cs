@@ -218,10 +218,10 @@ public partial class MainWindow : Window
         var parsed = LegacyParsing.TryParseClockList(state.ClockNumbers ?? string.Empty);
         if (parsed.Ok)
         {
-            // The clock number is the index in Selected. If nothing is selected, FirstOrDefault
+            // The clock number is the index in Flags. If nothing is selected, FirstOrDefault
             // returns the default tuple with selected false, and the code falls through to the
             // group's first target.
-            var selected = parsed.Selected.Select((selected, idx) => (selected, idx)).FirstOrDefault(x => x.selected);
+            var selected = parsed.Flags.Select((selected, idx) => (selected, idx)).FirstOrDefault(x => x.selected);
             if (selected.selected)
             {
                 return new TransmissionTarget
@@ -292,7 +292,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        _selectedClocks = parsed.Selected
+        _selectedClocks = parsed.Flags
             .Select((selected, address) => new { selected, address })
             .Where(x => x.selected)
             .Select(x => x.address)
@@ -355,7 +355,7 @@ public partial class MainWindow : Window
     {
         if (!_serialTransport.IsConnected)
         {
-            ShowStatus("Connect COM port before using register remote keys.", 2200, muteTone: true);
+            ShowStatus("Connect COM port before using register remote keys.", 2200, overrideHold: true);
             return;
         }
 
@@ -378,14 +378,14 @@ public partial class MainWindow : Window
                 "Reset Clock(s) to Factory Defaults\nARE YOU SURE?");
             if (!confirm)
             {
-                ShowStatus("Factory reset canceled.", 1000, muteTone: true);
+                ShowStatus("Factory reset canceled.", 1000, overrideHold: true);
                 return;
             }
         }
 
         if (!_serialTransport.IsConnected)
         {
-            ShowStatus("Connect COM port before using MFG remote keys.", 2200, muteTone: true);
+            ShowStatus("Connect COM port before using MFG remote keys.", 2200, overrideHold: true);
             return;
         }
 
@@ -428,11 +428,11 @@ public partial class MainWindow : Window
             // ClockNumber is cast to byte, so values above 255 wrap.
             var payload = BuildPayload(t.GroupLetter, (byte)t.ClockNumber, timeOnly);
             await _serialTransport.SendAsync(payload);
-            ShowStatus($"Remote key sent immediately to clock {t.ClockNumber} (group {t.GroupLetter}).", 1800, muteTone: true);
+            ShowStatus($"Remote key sent immediately to clock {t.ClockNumber} (group {t.GroupLetter}).", 1800, overrideHold: true);
         }
         catch (Exception ex)
         {
-            ShowStatus("Remote key immediate send failed: " + ex.Message, 2500, muteTone: true);
+            ShowStatus("Remote key immediate send failed: " + ex.Message, 2500, overrideHold: true);
         }
         finally
         {
@@ -449,7 +449,7 @@ public partial class MainWindow : Window
     private void ExitMfgButton_Click(object? sender, RoutedEventArgs e)
     {
         SetMfgMode(false);
-        ShowStatus("Manufacturing mode disabled.", 1200, muteTone: true);
+        ShowStatus("Manufacturing mode disabled.", 1200, overrideHold: true);
     }
 
     private async Task<bool> EnsureMfgModeAsync()
@@ -463,13 +463,13 @@ public partial class MainWindow : Window
         await mfgWindow.ShowDialog(this);
         if (!mfgWindow.IsAuthorized)
         {
-            ShowStatus("Incorrect manufacturing password.", 2000, muteTone: true);
+            ShowStatus("Incorrect manufacturing password.", 2000, overrideHold: true);
             return false;
         }
 
         var technician = IsInternalToolAuthorized(mfgWindow);
         SetMfgMode(true, technician);
-        ShowStatus(GetMfgEnabledStatus(technician), 2000, muteTone: true);
+        ShowStatus(GetMfgEnabledStatus(technician), 2000, overrideHold: true);
         return true;
     }
 
@@ -549,14 +549,14 @@ public partial class MainWindow : Window
         var targetClock = GetMfgLockedTarget();
         if (targetClock is null)
         {
-            ShowStatus("Remote: select at least one clock in Group Clock Numbers for the current group.", 2200, muteTone: true);
+            ShowStatus("Remote: select at least one clock in Group Clock Numbers for the current group.", 2200, overrideHold: true);
             return false;
         }
 
         var pendingKey = BuildTargetKey(targetClock.GroupLetter, targetClock.ClockNumber);
         // Each target holds one pending key, and a newer key replaces an unsent one.
         _pendingIrcByTarget[pendingKey] = key;
-        ShowStatus($"Queued remote key for group {targetClock.GroupLetter}, clock {targetClock.ClockNumber}.", 1500, muteTone: true);
+        ShowStatus($"Queued remote key for group {targetClock.GroupLetter}, clock {targetClock.ClockNumber}.", 1500, overrideHold: true);
         return true;
     }
 

@@ -17,9 +17,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
 using GaldeRix.Core;
-using GaldeRix.Core.Ethernet;
 using GaldeRix.Core.Models;
-using GaldeRix.Core.Protocol;
 using GaldeRix.Core.Services;
 
 namespace GaldeRix.App;
@@ -408,55 +406,6 @@ public partial class MainWindow : Window
         EthernetListenerStatusText.Text = "Listener stopped.";
         UpdateContextTransportStatus();
         UpdateEthernetInventoryEmptyStateUi();
-    }
-
-    private async Task ListenForEthernetPublishesAsync(int port, CancellationToken cancellationToken)
-    {
-        // This fixed config goes to every listen call and does not follow the current UI settings.
-        var config = new SendConfig(
-            SmallMinus: false,
-            MediumMinus: false,
-            Large12Hour: false,
-            Row2Large: false,
-            UseLocalTime: true,
-            BrightnessPercent: 75,
-            BrightnessOnly: false);
-
-        while (!cancellationToken.IsCancellationRequested)
-        {
-            try
-            {
-                var packet = await _ethernetTransport.ListenForPublishAsync(config, port, PublishListenTimeoutMs, cancellationToken);
-                // A failed or empty receive only starts the next listen, so timeouts never stop
-                // the listener.
-                if (!packet.Success || packet.PublishedModule == null)
-                {
-                    continue;
-                }
-
-                // Inventory updates run on the UI thread because the list is bound to controls.
-                await Dispatcher.UIThread.InvokeAsync(() => ApplyPublishedEthernetModule(packet.PublishedModule));
-            }
-            catch (OperationCanceledException)
-            {
-                break;
-            }
-            catch (Exception ex)
-            {
-                // Any other error ends the listener. Its state is cleared on the UI thread so the
-                // status text and the running flag stay consistent.
-                await Dispatcher.UIThread.InvokeAsync(() =>
-                {
-                    EthernetListenerStatusText.Text = "Listener stopped because a socket error occurred.";
-                    StatusText.Text = $"Ethernet listener error: {ex.Message}";
-                    _ethernetListenerCts?.Dispose();
-                    _ethernetListenerCts = null;
-                    UpdateContextTransportStatus();
-                    UpdateEthernetInventoryEmptyStateUi();
-                });
-                break;
-            }
-        }
     }
 
     private static string NormalizeEthernetMacKey(string? macAddress)

@@ -31,7 +31,7 @@ public partial class MainWindow {
         var targets = GetEthernetActionTargets(true);
         if (targets.Count == 0)
         {
-            ShowStatus("Check at least one discovered Ethernet module first.", 2200, reflectInConnectionStatus: true);
+            ShowStatus("Check at least one discovered Ethernet module first.", 2200, overrideHold: true);
             return;
         }
 
@@ -68,7 +68,7 @@ public partial class MainWindow {
             presIdx = 0;
         }
 
-        string? message = await TryGetValidatedMbkbMessageAsync("Ethernet MBKB");
+        string? message = await ValidateMessageBoardTextAsync("Ethernet MBKB");
         if (message is null)
             return;
 
@@ -94,7 +94,7 @@ public partial class MainWindow {
                 EnsureEthernetWriteSucceeded(await GetEthernetApiValuesWithPacingAsync(
                     record,
                     BuildProtectedEthernetRoute(record, "/api/mbkb?" + setupQuery),
-                    isMessageWrite: message.Length > 0).ConfigureAwait(true));
+                    pauseAfterRequest: message.Length > 0).ConfigureAwait(true));
                 if (message.Length > 0)
                 {
                     var values = await GetEthernetApiValuesAsync(
@@ -112,11 +112,11 @@ public partial class MainWindow {
                     ? "MBKB command sent through " + GetEffectiveEthernetDisplayName(targets[0]) + "."
                     : $"MBKB command sent through {targets.Count} checked modules.",
                 2200,
-                reflectInConnectionStatus: true);
+                overrideHold: true);
         }
         catch (Exception ex)
         {
-            ShowStatus("Ethernet MBKB send failed: " + ex.Message, 3500, reflectInConnectionStatus: true);
+            ShowStatus("Ethernet MBKB send failed: " + ex.Message, 3500, overrideHold: true);
         }
     }
 
@@ -195,7 +195,7 @@ public partial class MainWindow {
             _isRefreshingEthernetInventory = false;
         }
 
-        RememberSelectedEthernetModules(Array.Empty<string>(), replaceUnselected: true);
+        RememberSelectedEthernetModules(Array.Empty<string>(), persist: true);
         UpdateEthernetInventoryVisualStates();
     }
 
@@ -214,11 +214,11 @@ public partial class MainWindow {
             _isRefreshingEthernetInventory = false;
         }
 
-        // replaceUnselected: false leaves remembered modules outside the current view in the
-        // sticky set.
+        // persist: false skips the settings write; the remembered set becomes the modules
+        // checked in this view.
         RememberSelectedEthernetModules(
             _ethernetInventoryItems.Where(x => x.IsSelected).Select(x => x.MacAddress),
-            replaceUnselected: false);
+            persist: false);
         UpdateEthernetInventoryVisualStates();
     }
 
@@ -346,7 +346,7 @@ public partial class MainWindow {
             return;
         }
 
-        ApplyStateToControls(current, suppressTransitionCue: false);
+        ApplyStateToControls(current, clearPresetSearchForGroupChange: false);
         RefreshSelectedClockNumbers();
     }
 
@@ -359,7 +359,7 @@ public partial class MainWindow {
         {
             _groups[_currentGroupLetter] = NewClearedGroupConfig(_currentGroupLetter);
             ReloadCurrentGroupUiFromGroups();
-            RefreshPresetSelector(persistOnChange: true);
+            RefreshPresetSelector(preserveQuickSelection: true);
             RefreshPresetAssociationUi();
         }
         finally
@@ -369,7 +369,7 @@ public partial class MainWindow {
             UpdateChangeState();
         }
 
-        ShowStatus($"Group {_currentGroupLetter} cleared.", 2000, reflectInConnectionStatus: true);
+        ShowStatus($"Group {_currentGroupLetter} cleared.", 2000, overrideHold: true);
     }
 
     private async Task ResetAllGroupsButton_ClickAsync()
@@ -392,7 +392,7 @@ public partial class MainWindow {
             }
 
             ReloadCurrentGroupUiFromGroups();
-            RefreshPresetSelector(persistOnChange: true);
+            RefreshPresetSelector(preserveQuickSelection: true);
             RefreshPresetAssociationUi();
         }
         finally
@@ -402,7 +402,7 @@ public partial class MainWindow {
             UpdateChangeState();
         }
 
-        ShowStatus("All groups reset to the standard letter map.", 2800, reflectInConnectionStatus: true);
+        ShowStatus("All groups reset to the standard letter map.", 2800, overrideHold: true);
     }
 
     /// <summary>
@@ -437,7 +437,7 @@ public partial class MainWindow {
             }
 
             ReloadCurrentGroupUiFromGroups();
-            RefreshPresetSelector(persistOnChange: true);
+            RefreshPresetSelector(preserveQuickSelection: true);
             RefreshPresetAssociationUi();
         }
         finally
@@ -455,13 +455,13 @@ public partial class MainWindow {
     {
         if (SetupTemplateCombo.ItemCount == 0)
         {
-            ShowStatus("No saved templates yet — use Save as template.", 2200, reflectInConnectionStatus: true);
+            ShowStatus("No saved templates yet — use Save as template.", 2200, overrideHold: true);
             return;
         }
 
         if (SetupTemplateCombo.SelectedItem is not SetupTemplateComboItem item)
         {
-            ShowStatus("Select a template in the list.", 1500, reflectInConnectionStatus: true);
+            ShowStatus("Select a template in the list.", 1500, overrideHold: true);
             return;
         }
 
@@ -478,7 +478,7 @@ public partial class MainWindow {
         }
 
         ApplyTemplateEntry(entry);
-        ShowStatus($"Loaded template \"{name}\".", 2200, reflectInConnectionStatus: true);
+        ShowStatus($"Loaded template \"{name}\".", 2200, overrideHold: true);
     }
 
     private async Task SaveSetupTemplateButton_ClickAsync()
@@ -521,7 +521,7 @@ public partial class MainWindow {
             }
         }
 
-        ShowStatus($"Saved template \"{raw}\" ({entry.Groups.Count} groups).", 2500, reflectInConnectionStatus: true);
+        ShowStatus($"Saved template \"{raw}\" ({entry.Groups.Count} groups).", 2500, overrideHold: true);
     }
 
     private async Task SetupTemplatesInfoButton_ClickAsync()
@@ -654,7 +654,7 @@ public partial class MainWindow {
 
         if (!_serialTransport.IsConnected)
         {
-            ShowStatus("Connect the serial port first (top of window).", 2500, reflectInConnectionStatus: true);
+            ShowStatus("Connect the serial port first (top of window).", 2500, overrideHold: true);
             return;
         }
 
@@ -688,7 +688,7 @@ public partial class MainWindow {
             presIdx = 0;
         }
 
-        string? msg = await TryGetValidatedMbkbMessageAsync("Message Board");
+        string? msg = await ValidateMessageBoardTextAsync("Message Board");
         if (msg is null)
             return;
 
@@ -705,11 +705,11 @@ public partial class MainWindow {
             // without throwing.
             PromoteMessageBoardRecent(msg);
             SaveMessageBoardListFileSync();
-            ShowStatus("Message Board command sent.", 1800, reflectInConnectionStatus: true);
+            ShowStatus("Message Board command sent.", 1800, overrideHold: true);
         }
         catch (Exception ex)
         {
-            ShowStatus("Message Board send failed: " + ex.Message, 3500, reflectInConnectionStatus: true);
+            ShowStatus("Message Board send failed: " + ex.Message, 3500, overrideHold: true);
         }
     }
 

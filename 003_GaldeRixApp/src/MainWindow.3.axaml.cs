@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using GaldeRix.App.Services;
 using GaldeRix.Core.Models;
 using GaldeRix.Core.Services;
 
@@ -281,7 +280,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private static string BuildEthernetQuery(IEnumerable<KeyValuePair<string, string>> pairs)
+    private static string BuildEthernetQuery(params IEnumerable<KeyValuePair<string, string>> pairs)
     {
         // Pairs with blank values are dropped entirely, so an empty field is never sent as an
         // empty parameter. Keys and values are percent-escaped.
@@ -428,7 +427,7 @@ public partial class MainWindow : Window
 
     private void UpsertEthernetRecordAndRefresh(EthernetModuleRecord record)
     {
-        UpsertEthernetModuleRecord(record, rebuildList: true);
+        UpsertEthernetModuleRecord(record, persistInventory: true);
         RefreshEthernetInventoryList(true);
     }
 
@@ -512,7 +511,7 @@ public partial class MainWindow : Window
                 record.LastSeenUtc = DateTimeOffset.UtcNow;
                 SetEthernetRefreshStatus(record, EthernetRefreshStatus.Synced);
                 // The list is not rebuilt per module; one rebuild happens after the loop.
-                UpsertEthernetModuleRecord(record, rebuildList: false);
+                UpsertEthernetModuleRecord(record, persistInventory: false);
                 synced++;
             }
             catch (Exception ex)
@@ -563,7 +562,7 @@ public partial class MainWindow : Window
             var networkValues = await GetEthernetApiValuesAsync(record, "/api/network");
             ApplyEthernetApiValues(record, networkValues);
             record.LastSeenUtc = DateTimeOffset.UtcNow;
-            UpsertEthernetModuleRecord(record, rebuildList: true);
+            UpsertEthernetModuleRecord(record, persistInventory: true);
             RefreshEthernetInventoryList(true);
             _ethernetFormSourceDescription = BuildSelectedEthernetModulesPreview(new[] { record });
             UpdateEthernetFormSourcePreview();

@@ -12,15 +12,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
-using GaldeRix.App.Services;
-using GaldeRix.Core.DiagnosticLog;
-using GaldeRix.Core.DriverSetup;
-using GaldeRix.Core.Ethernet;
-using GaldeRix.Core.GpsDisciplines;
 using GaldeRix.Core.Models;
-using GaldeRix.Core.Nmea;
-using GaldeRix.Infrastructure.Ethernet;
-using GaldeRix.Infrastructure.Serial;
 
 namespace GaldeRix.App;
 
@@ -86,7 +78,7 @@ public partial class MainWindow
         {
             ApplyEthernetSelectionContext(
                 "No module checked. Check devices in Clock inventory to target Ethernet sends and checked-device configuration actions.",
-                isWarning: false);
+                warning: false);
             if (!_ethernetEditorDirty)
             {
                 _ethernetFormSourceDescription = "Check one device to load its current module configuration into the form, or load a saved profile.";
@@ -132,7 +124,7 @@ public partial class MainWindow
                 : $"{FormatCheckedModuleCountPhrase(selectedModules.Count)} selected. Warning: the checked modules report multiple different module configurations.";
             ApplyEthernetSelectionContext(
                 multiHint,
-                isWarning: !sharedConfig);
+                warning: !sharedConfig);
 
             // Differing configs leave the form values untouched, and only the description changes.
             // Shared configs with pending edits change neither.
@@ -183,7 +175,7 @@ public partial class MainWindow
         var modeNote = controlWarning.Length > 0 ? " | Warning: " + controlWarning : string.Empty;
         ApplyEthernetSelectionContext(
             $"{GetEffectiveEthernetDisplayName(record)}{(string.IsNullOrWhiteSpace(GetEffectiveEthernetSiteLabel(record)) ? string.Empty : " | " + GetEffectiveEthernetSiteLabel(record))} | IP {record.IpAddress} | MAC {record.MacAddress} | sync {record.SyncState}{(IsEthernetModuleHidden(record) ? " | hidden" : string.Empty)}{modeNote}",
-            isWarning: controlWarning.Length > 0);
+            warning: controlWarning.Length > 0);
         SetEthernetMetadataEditorsEnabled(true);
 
         // Loads this module's values unless the pending edits already belong to it.

@@ -94,7 +94,7 @@ public partial class MainWindow : Window
     {
         if (string.Equals(GetSelectedEthernetTransferTarget(), InventoryJsonTarget, StringComparison.Ordinal))
         {
-            await ExportEthernetInventoryAsync();
+            await ExportClockInventoryAsync();
             return;
         }
 

@@ -79,7 +79,7 @@ public partial class MainWindow
             if (!await ShowTypedConfirmAsync("Save profile with PC token", savePreview, EthernetHighImpactApprovalPhrase,
                     "Approve"))
             {
-                ShowStatus("Profile save canceled.", 1500, useTransientBanner: true);
+                ShowStatus("Profile save canceled.", 1500, overrideHold: true);
                 return;
             }
         }
@@ -92,7 +92,7 @@ public partial class MainWindow
         RefreshEthernetConfigProfileCombo();
         EthernetConfigProfileComboBox.SelectedItem = raw;
         UpdateEthernetProfilePreview();
-        ShowStatus($"Saved the current form as Ethernet profile \"{raw}\".", 2200, useTransientBanner: true);
+        ShowStatus($"Saved the current form as Ethernet profile \"{raw}\".", 2200, overrideHold: true);
     }
 
     private async Task LoadEthernetConfigProfileButton_ClickAsync()
@@ -162,7 +162,7 @@ public partial class MainWindow
             ? $"Loaded Ethernet profile \"{name}\" into the form including controller/security fields."
             : $"Loaded Ethernet profile \"{name}\" into the form. Controller/security fields were left unchanged.",
             2600,
-            useTransientBanner: true);
+            overrideHold: true);
     }
 
 
@@ -184,13 +184,13 @@ public partial class MainWindow
             // record.
             EnsureEthernetWriteSucceeded(values);
             ApplyEthernetApiValues(target, values);
-            // select: false keeps the selection steady during the loop; the refresh at the end
-            // selects the first entry.
-            UpsertEthernetModuleRecord(target, select: false);
+            // persistInventory: false writes the inventory once after the loop, where the refresh
+            // also reloads the form.
+            UpsertEthernetModuleRecord(target, persistInventory: false);
         }
 
         PersistEthernetInventorySync();
-        RefreshEthernetInventoryList(selectFirst: true);
+        RefreshEthernetInventoryList(overwriteEditorFields: true);
     }
 
     private async Task<Dictionary<string, string>> ApplyEthernetNetworkConfigAsync(
@@ -216,7 +216,7 @@ public partial class MainWindow
         var values = await GetEthernetApiValuesAsync(target, $"/api/network?{query}");
         EnsureEthernetWriteSucceeded(values);
         ApplyEthernetApiValues(target, values);
-        UpsertEthernetModuleRecord(target, select: false);
+        UpsertEthernetModuleRecord(target, persistInventory: false);
         return values;
     }
 
@@ -338,7 +338,7 @@ public partial class MainWindow
         var modules = GetEthernetActionTargets(allowBulk: true);
         if (modules.Count == 0)
         {
-            ShowStatus("Check at least one discovered Ethernet module first.", 2200, useTransientBanner: true);
+            ShowStatus("Check at least one discovered Ethernet module first.", 2200, overrideHold: true);
             return;
         }
 
@@ -358,7 +358,7 @@ public partial class MainWindow
             var applyPreview = BuildApplyCurrentFormApprovalMessage(modules, form);
             if (!await ShowTypedConfirmAsync("Apply form network/controller settings", applyPreview, EthernetHighImpactApprovalPhrase, "Approve"))
             {
-                ShowStatus("Apply form canceled.", 1200, useTransientBanner: true);
+                ShowStatus("Apply form canceled.", 1200, overrideHold: true);
                 return;
             }
         }
@@ -385,14 +385,14 @@ public partial class MainWindow
             }
 
             PersistEthernetInventorySync();
-            RefreshEthernetInventoryList(selectFirst: modules.Count == 1);
+            RefreshEthernetInventoryList(overwriteEditorFields: modules.Count == 1);
             ShowStatus(modules.Count == 1
                 ? $"Applied the current Ethernet form to {GetEffectiveEthernetDisplayName(modules[0])}."
-                : $"Applied the current Ethernet form to {modules.Count} checked modules.", 2800, useTransientBanner: true);
+                : $"Applied the current Ethernet form to {modules.Count} checked modules.", 2800, overrideHold: true);
         }
         catch (Exception ex)
         {
-            ShowStatus($"Apply current Ethernet form failed: {ex.Message}", 3500, useTransientBanner: true);
+            ShowStatus($"Apply current Ethernet form failed: {ex.Message}", 3500, overrideHold: true);
         }
     }
 
@@ -404,7 +404,7 @@ public partial class MainWindow
         var targets = GetEthernetActionTargets(allowBulk: true);
         if (targets.Count == 0)
         {
-            ShowStatus("Check at least one discovered Ethernet module first.", 2200, useTransientBanner: true);
+            ShowStatus("Check at least one discovered Ethernet module first.", 2200, overrideHold: true);
             return;
         }
 
@@ -420,11 +420,11 @@ public partial class MainWindow
                 ClearEthernetEditorDirtyState(targets[0].MacAddress);
             ShowStatus(targets.Count == 1
                 ? $"NTP settings saved on {GetEffectiveEthernetDisplayName(targets[0])}."
-                : $"NTP settings saved on {targets.Count} checked modules.", 2200, useTransientBanner: true);
+                : $"NTP settings saved on {targets.Count} checked modules.", 2200, overrideHold: true);
         }
         catch (Exception ex)
         {
-            ShowStatus($"Ethernet NTP settings failed: {ex.Message}", 3500, useTransientBanner: true);
+            ShowStatus($"Ethernet NTP settings failed: {ex.Message}", 3500, overrideHold: true);
         }
     }
 
@@ -436,7 +436,7 @@ public partial class MainWindow
         var targets = GetEthernetActionTargets(allowBulk: true);
         if (targets.Count == 0)
         {
-            ShowStatus("Check at least one discovered Ethernet module first.", 2200, useTransientBanner: true);
+            ShowStatus("Check at least one discovered Ethernet module first.", 2200, overrideHold: true);
             return;
         }
 
@@ -462,7 +462,7 @@ public partial class MainWindow
 
         if (!await TryConfirmNewTokenNotInProfilesAsync(newToken))
         {
-            ShowStatus("Network/controller apply canceled.", 1500, useTransientBanner: true);
+            ShowStatus("Network/controller apply canceled.", 1500, overrideHold: true);
             return;
         }
 
@@ -470,7 +470,7 @@ public partial class MainWindow
         // is refused for more than one target; DHCP is the only bulk mode.
         if (targets.Count > 1 && string.Equals(mode, "static", StringComparison.Ordinal))
         {
-            ShowStatus("Apply network/controller is disabled for multiple modules when static IP mode is selected. Use DHCP for bulk apply.", 3500, useTransientBanner: true);
+            ShowStatus("Apply network/controller is disabled for multiple modules when static IP mode is selected. Use DHCP for bulk apply.", 3500, overrideHold: true);
             return;
         }
 
@@ -487,7 +487,7 @@ public partial class MainWindow
                         EthernetHighImpactApprovalPhrase,
                         "Approve"))
                 {
-                    ShowStatus("Network/controller apply canceled.", 1500, useTransientBanner: true);
+                    ShowStatus("Network/controller apply canceled.", 1500, overrideHold: true);
                     return;
                 }
             }
@@ -498,7 +498,7 @@ public partial class MainWindow
                               "stored write token when available.";
             if (!await ShowTypedConfirmAsync("Apply network / controller settings", bulkPreview, EthernetHighImpactApprovalPhrase, "Approve"))
             {
-                ShowStatus("Network/controller apply canceled.", 1500, useTransientBanner: true);
+                ShowStatus("Network/controller apply canceled.", 1500, overrideHold: true);
                 return;
             }
         }
@@ -517,7 +517,7 @@ public partial class MainWindow
                 // The token change runs before the network write, inside the same try. A token
                 // failure therefore skips the network write for that module and records it as a
                 // failure.
-                await ApplyEthernetTokenChangeAsync(target, newToken, bulkFallbackOldToken, multiModuleApply: targets.Count > 1);
+                await ApplyEthernetTokenChangeAsync(target, newToken, bulkFallbackOldToken, usePerModuleStoredOldToken: targets.Count > 1);
                 var values = await ApplyEthernetNetworkConfigAsync(target, mode, staticIp, staticGateway, staticNetmask, publishIp, publishPort);
                 // Only the exact string "1" counts; one module needing a reboot switches the
                 // message for all.
@@ -536,7 +536,7 @@ public partial class MainWindow
         if (failures.Count == 0)
         {
             PersistEthernetInventorySync();
-            RefreshEthernetInventoryList(selectFirst: targets.Count == 1);
+            RefreshEthernetInventoryList(overwriteEditorFields: targets.Count == 1);
             ShowStatus(targets.Count == 1
                     ? rebootRequiredAny
                         ? $"Network / controller settings saved on {GetEffectiveEthernetDisplayName(targets[0])}. Reboot the module to apply mode/IP changes."
@@ -544,18 +544,18 @@ public partial class MainWindow
                     : rebootRequiredAny
                         ? $"Network / controller settings saved on {successCount} checked modules. Reboot modules to apply mode/IP changes."
                         : $"Network / controller settings saved on {successCount} checked modules.",
-                3200, useTransientBanner: true);
+                3200, overrideHold: true);
             return;
         }
 
         await ShowEthernetBulkFailureSummaryAsync("Apply network / controller settings", targets.Count, failures);
 
-        ShowStatus($"Network / controller settings saved on {successCount} of {targets.Count} modules.", 3500, useTransientBanner: true);
+        ShowStatus($"Network / controller settings saved on {successCount} of {targets.Count} modules.", 3500, overrideHold: true);
         // Inventory is saved only if at least one module accepted the change.
         if (successCount > 0)
         {
             PersistEthernetInventorySync();
-            RefreshEthernetInventoryList(selectFirst: targets.Count == 1);
+            RefreshEthernetInventoryList(overwriteEditorFields: targets.Count == 1);
         }
     }
 
@@ -567,18 +567,18 @@ public partial class MainWindow
         // Reboot accepts exactly one module, unlike the bulk actions.
         if (!TryGetSelectedEthernetModule(out var target))
         {
-            ShowStatus("Check exactly one discovered Ethernet module to reboot.", 2200, useTransientBanner: true);
+            ShowStatus("Check exactly one discovered Ethernet module to reboot.", 2200, overrideHold: true);
             return;
         }
 
         try
         {
             EnsureEthernetWriteSucceeded(await GetEthernetApiValuesAsync(target, BuildProtectedEthernetRoute(target, "/api/config?reboot=1")));
-            ShowStatus($"Remote reboot requested for {target.DisplayName}. Wait for it to come back online.", 3200, useTransientBanner: true);
+            ShowStatus($"Remote reboot requested for {target.DisplayName}. Wait for it to come back online.", 3200, overrideHold: true);
         }
         catch (Exception ex)
         {
-            ShowStatus($"Ethernet remote reboot failed: {ex.Message}", 3500, useTransientBanner: true);
+            ShowStatus($"Ethernet remote reboot failed: {ex.Message}", 3500, overrideHold: true);
         }
     }
 
@@ -607,7 +607,7 @@ public partial class MainWindow
         var modules = GetEthernetActionTargets(allowBulk: true);
         if (modules.Count == 0)
         {
-            ShowStatus("Check at least one discovered Ethernet module first.", 2200, useTransientBanner: true);
+            ShowStatus("Check at least one discovered Ethernet module first.", 2200, overrideHold: true);
             return;
         }
 
@@ -617,7 +617,7 @@ public partial class MainWindow
         var targets = GetEthernetClockTargets(state);
         if (targets.Count == 0)
         {
-            ShowStatus("Current group has no valid clock numbers to send.", 2400, useTransientBanner: true);
+            ShowStatus("Current group has no valid clock numbers to send.", 2400, overrideHold: true);
             return;
         }
 
@@ -626,11 +626,11 @@ public partial class MainWindow
             await QueueEthernetZoneAsync(modules, state);
             ShowStatus(modules.Count == 1
                 ? $"Queued zone update to {targets.Count} clock(s) through {GetEffectiveEthernetDisplayName(modules[0])}."
-                : $"Queued zone update to {targets.Count} clock(s) across {modules.Count} checked modules.", 2400, useTransientBanner: true);
+                : $"Queued zone update to {targets.Count} clock(s) across {modules.Count} checked modules.", 2400, overrideHold: true);
         }
         catch (Exception ex)
         {
-            ShowStatus($"Ethernet zone update failed: {ex.Message}", 3500, useTransientBanner: true);
+            ShowStatus($"Ethernet zone update failed: {ex.Message}", 3500, overrideHold: true);
         }
     }
 
@@ -639,7 +639,7 @@ public partial class MainWindow
         var modules = GetEthernetActionTargets(allowBulk: true);
         if (modules.Count == 0)
         {
-            ShowStatus("Check at least one discovered Ethernet module first.", 2200, useTransientBanner: true);
+            ShowStatus("Check at least one discovered Ethernet module first.", 2200, overrideHold: true);
             return;
         }
 
@@ -647,7 +647,7 @@ public partial class MainWindow
         var targets = GetEthernetClockTargets(state);
         if (targets.Count == 0)
         {
-            ShowStatus("Current group has no valid clock numbers to send.", 2400, useTransientBanner: true);
+            ShowStatus("Current group has no valid clock numbers to send.", 2400, overrideHold: true);
             return;
         }
 
@@ -656,11 +656,11 @@ public partial class MainWindow
             await QueueEthernetBrightnessAsync(modules, state);
             ShowStatus(modules.Count == 1
                 ? $"Queued brightness update to {targets.Count} clock(s) through {GetEffectiveEthernetDisplayName(modules[0])}."
-                : $"Queued brightness update to {targets.Count} clock(s) across {modules.Count} checked modules.", 2400, useTransientBanner: true);
+                : $"Queued brightness update to {targets.Count} clock(s) across {modules.Count} checked modules.", 2400, overrideHold: true);
         }
         catch (Exception ex)
         {
-            ShowStatus($"Ethernet brightness update failed: {ex.Message}", 3500, useTransientBanner: true);
+            ShowStatus($"Ethernet brightness update failed: {ex.Message}", 3500, overrideHold: true);
         }
     }
 
@@ -669,7 +669,7 @@ public partial class MainWindow
         var modules = GetEthernetActionTargets(allowBulk: true);
         if (modules.Count == 0)
         {
-            ShowStatus("Check at least one discovered Ethernet module first.", 2200, useTransientBanner: true);
+            ShowStatus("Check at least one discovered Ethernet module first.", 2200, overrideHold: true);
             return;
         }
 
@@ -682,11 +682,11 @@ public partial class MainWindow
 
             ShowStatus(modules.Count == 1
                 ? $"{successMessage} ({GetEffectiveEthernetDisplayName(modules[0])})"
-                : $"{successMessage} on {modules.Count} checked modules.", 2200, useTransientBanner: true);
+                : $"{successMessage} on {modules.Count} checked modules.", 2200, overrideHold: true);
         }
         catch (Exception ex)
         {
-            ShowStatus($"Ethernet UI request failed: {ex.Message}", 3500, useTransientBanner: true);
+            ShowStatus($"Ethernet UI request failed: {ex.Message}", 3500, overrideHold: true);
         }
     }
 
@@ -698,7 +698,7 @@ public partial class MainWindow
         var modules = GetEthernetActionTargets(allowBulk: true);
         if (modules.Count == 0)
         {
-            ShowStatus("Check at least one discovered Ethernet module first.", 2200, useTransientBanner: true);
+            ShowStatus("Check at least one discovered Ethernet module first.", 2200, overrideHold: true);
             return;
         }
 
@@ -709,11 +709,11 @@ public partial class MainWindow
 
             ShowStatus(modules.Count == 1
                 ? $"Service window locked on {GetEffectiveEthernetDisplayName(modules[0])}."
-                : $"Service windows locked on {modules.Count} checked modules.", 2400, useTransientBanner: true);
+                : $"Service windows locked on {modules.Count} checked modules.", 2400, overrideHold: true);
         }
         catch (Exception ex)
         {
-            ShowStatus($"Ethernet service-window lock failed: {ex.Message}", 3500, useTransientBanner: true);
+            ShowStatus($"Ethernet service-window lock failed: {ex.Message}", 3500, overrideHold: true);
         }
     }
 
@@ -738,7 +738,7 @@ public partial class MainWindow
         var modules = GetEthernetActionTargets(allowBulk: true);
         if (modules.Count == 0)
         {
-            ShowStatus("Check at least one discovered Ethernet module first.", 2200, useTransientBanner: true);
+            ShowStatus("Check at least one discovered Ethernet module first.", 2200, overrideHold: true);
             return;
         }
 
@@ -751,11 +751,11 @@ public partial class MainWindow
             await QueueEthernetUiTextAsync(modules, typedText);
             ShowStatus(modules.Count == 1
                 ? $"UI text queued ({GetEffectiveEthernetDisplayName(modules[0])})."
-                : $"UI text queued on {modules.Count} checked modules.", 2200, useTransientBanner: true);
+                : $"UI text queued on {modules.Count} checked modules.", 2200, overrideHold: true);
         }
         catch (Exception ex)
         {
-            ShowStatus($"Ethernet UI text failed: {ex.Message}", 3500, useTransientBanner: true);
+            ShowStatus($"Ethernet UI text failed: {ex.Message}", 3500, overrideHold: true);
         }
     }
 }

@@ -12,13 +12,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Linq;
-using GaldeRix.Core.Diagnostics;
-using GaldeRix.Core.Execution;
 using GaldeRix.Core.Models;
-using GaldeRix.Infrastructure.Ntp;
-using GaldeRix.Infrastructure.Serial;
-using GaldeRix.Infrastructure.Sntp;
-using GaldeRix.Infrastructure.Storage;
 using GaldeRix.Infrastructure.Transport;
 
 namespace GaldeRix.App;
@@ -56,8 +50,8 @@ public partial class MainWindow : Window
         }
 
         MarkEthernetEditorDirty();
-        // Passes persistPreviewState: false, so each field edit only refreshes the module view;
+        // Passes overwriteEditorFields: false, so each field edit only refreshes the module view;
         // the dirty mark above is what records the change.
-        UpdateSelectedEthernetModuleUi(persistPreviewState: false);
+        UpdateSelectedEthernetModuleUi(overwriteEditorFields: false);
     }
 }

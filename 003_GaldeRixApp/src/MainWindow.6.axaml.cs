@@ -25,6 +25,12 @@ public partial class MainWindow : Window
         public string GroupLetter { get; init; } = "A";
     }
 
+    private sealed class SetupTemplateComboItem
+    {
+        public string Display { get; init; } = string.Empty;
+        public string Key { get; init; } = string.Empty;
+    }
+
     private sealed record EthernetModuleOperationFailure(
         EthernetModuleRecord Module,
         string Reason);
@@ -87,7 +93,7 @@ public partial class MainWindow : Window
                         ? $"Exported {count} clocks from the saved inventory (including write tokens)."
                         : $"Exported {count} clocks from the saved inventory (metadata only).",
                 2600,
-                verbose: true);
+                overrideHold: true);
         }
         catch (Exception ex)
         {
@@ -127,7 +133,7 @@ public partial class MainWindow : Window
                 {
                     SetEthernetRefreshStatus(record, EthernetRefreshStatus.Synced);
                     UpsertEthernetModuleRecord(record, false);
-                    RefreshEthernetInventoryList(autoSelectFirstVisible: false);
+                    RefreshEthernetInventoryList(overwriteEditorFields: false);
                     EthernetListenerStatusText.Text = $"Last packet: {record.DisplayName} ({record.MacAddress}) from {record.IpAddress} at {record.LastSeenUtc:HH:mm:ss} UTC";
                     UpdateContextTransportStatus();
                 });

@@ -107,9 +107,9 @@ public partial class MainWindow
         WireInternalToolsEvents();
         EthernetStartListenerButton.Click += EthernetStartListenerButton_Click;
         EthernetStopListenerButton.Click += EthernetStopListenerButton_Click;
-        EthernetInventorySelectAllVisibleButton.Click += (_, _) => SetCheckedStateForVisibleEthernetModules(isChecked: true, changeSelection: true);
-        EthernetInventorySelectFilteredButton.Click += (_, _) => SetCheckedStateForVisibleEthernetModules(isChecked: true, changeSelection: true);
-        EthernetInventoryClearCheckedButton.Click += (_, _) => SetCheckedStateForVisibleEthernetModules(isChecked: false, changeSelection: false);
+        EthernetInventorySelectAllVisibleButton.Click += (_, _) => SetCheckedStateForVisibleEthernetModules(isChecked: true, visibleOnly: true);
+        EthernetInventorySelectFilteredButton.Click += (_, _) => SetCheckedStateForVisibleEthernetModules(isChecked: true, visibleOnly: true);
+        EthernetInventoryClearCheckedButton.Click += (_, _) => SetCheckedStateForVisibleEthernetModules(isChecked: false, visibleOnly: false);
         EthernetEnterMfgModeButton.Click += async (_, _) =>
         {
             if (await EnsureMfgModeAsync())
@@ -132,20 +132,20 @@ public partial class MainWindow
 
             RefreshEthernetInventoryList();
         };
-        EthernetFriendlyNameTextBox.TextChanged += (_, _) => MarkEthernetConfigDirty();
-        EthernetSiteLabelTextBox.TextChanged += (_, _) => MarkEthernetConfigDirty();
-        EthernetNtpServerTextBox.TextChanged += (_, _) => MarkEthernetConfigDirty();
-        EthernetQueryIntervalTextBox.TextChanged += (_, _) => MarkEthernetConfigDirty();
-        EthernetStaticIpTextBox.TextChanged += (_, _) => MarkEthernetConfigDirty();
-        EthernetStaticGatewayTextBox.TextChanged += (_, _) => MarkEthernetConfigDirty();
-        EthernetStaticNetmaskTextBox.TextChanged += (_, _) => MarkEthernetConfigDirty();
-        EthernetPublishIpTextBox.TextChanged += (_, _) => MarkEthernetConfigDirty();
-        EthernetPublishPortTextBox.TextChanged += (_, _) => MarkEthernetConfigDirty();
+        EthernetFriendlyNameTextBox.TextChanged += (_, _) => EthernetEditorField_ValueChanged();
+        EthernetSiteLabelTextBox.TextChanged += (_, _) => EthernetEditorField_ValueChanged();
+        EthernetNtpServerTextBox.TextChanged += (_, _) => EthernetEditorField_ValueChanged();
+        EthernetQueryIntervalTextBox.TextChanged += (_, _) => EthernetEditorField_ValueChanged();
+        EthernetStaticIpTextBox.TextChanged += (_, _) => EthernetEditorField_ValueChanged();
+        EthernetStaticGatewayTextBox.TextChanged += (_, _) => EthernetEditorField_ValueChanged();
+        EthernetStaticNetmaskTextBox.TextChanged += (_, _) => EthernetEditorField_ValueChanged();
+        EthernetPublishIpTextBox.TextChanged += (_, _) => EthernetEditorField_ValueChanged();
+        EthernetPublishPortTextBox.TextChanged += (_, _) => EthernetEditorField_ValueChanged();
         // The token is persisted on each edit, but not while settings or editors are being
         // populated or while the token guard is suppressed.
         EthernetWriteTokenTextBox.TextChanged += (_, _) =>
         {
-            MarkEthernetConfigDirty();
+            EthernetEditorField_ValueChanged();
             if (!_isApplyingSettings && !_isUpdatingEthernetEditors && !_suppressEthernetTokenGuard)
             {
                 PersistSettingsSync();
@@ -155,15 +155,15 @@ public partial class MainWindow
         // recomputed against the current selection count.
         EthernetIpModeComboBox.SelectionChanged += (_, _) =>
         {
-            MarkEthernetConfigDirty();
+            EthernetEditorField_ValueChanged();
             UpdateEthernetSingleDeviceActionState(GetSelectedEthernetModules().Count);
         };
-        EthernetProfileIncludeNetworkCheckBox.IsCheckedChanged += (_, _) => MarkEthernetConfigDirty();
+        EthernetProfileIncludeNetworkCheckBox.IsCheckedChanged += (_, _) => EthernetEditorField_ValueChanged();
         // A forced refresh is used because the set of visible modules changes even when the
         // filters do not.
         EthernetShowHiddenCheckBox.IsCheckedChanged += (_, _) =>
         {
-            RefreshEthernetInventoryList(force: true);
+            RefreshEthernetInventoryList(overwriteEditorFields: true);
             if (!_isApplyingSettings)
             {
                 PersistSettingsSync();
@@ -191,6 +191,9 @@ public partial class MainWindow
         EthernetGenerateWriteTokenButton.Click += async (_, _) => await GenerateEthernetWriteTokenAsync();
         EthernetRemoteRebootButton.Click += async (_, _) => await RebootSelectedEthernetModuleAsync();
         EthernetLockServiceWindowButton.Click += async (_, _) => await LockSelectedEthernetServiceWindowAsync();
+        EthernetApplyZoneButton.Click += async (_, _) => await ApplySelectedEthernetZoneAsync();
+        EthernetApplyBrightnessButton.Click += async (_, _) => await ApplySelectedEthernetBrightnessAsync();
+        EthernetSendUiTextButton.Click += async (_, _) => await SendSelectedEthernetUiTextAsync();
         MsgBoardRecentCombo.SelectionChanged += MsgBoardRecentCombo_SelectionChanged;
         MsgBoardSendButton.Click += MsgBoardSendButton_ClickAsync;
         MsgBoardHelpButton.Click += MsgBoardHelpButton_ClickAsync;
@@ -221,7 +224,7 @@ public partial class MainWindow
 
         // The list is rebuilt before the search box takes focus, so typing filters current
         // entries.
-        RefreshPresetSelector(keepSelectionStable: true);
+        RefreshPresetSelector(preserveQuickSelection: true);
         PresetSearchTextBox?.Focus();
     }
 
@@ -263,7 +266,7 @@ public partial class MainWindow
             _suppressPresetSearchRefresh = false;
         }
 
-        RefreshPresetSelector(keepSelectionStable: true);
+        RefreshPresetSelector(preserveQuickSelection: true);
         // Re-selects the pick in the now unfiltered list, matching on both number and name. A
         // lookup of -1 or an index past the list end leaves the selection unchanged.
         if (chosenPreset is { IsPresetListSpacer: false })
@@ -298,7 +301,7 @@ public partial class MainWindow
 
         try
         {
-            RefreshPresetSelector(keepSelectionStable: true);
+            RefreshPresetSelector(preserveQuickSelection: true);
             RefreshPresetAssociationUi();
         }
         catch (Exception ex)

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using GaldeRix.Core.Models;
 using GaldeRix.Core.Services;
-using GaldeRix.Infrastructure.Clocks;
 using AppThemeVariant = Avalonia.Styling.ThemeVariant;
 
 namespace GaldeRix.App;

@@ -71,7 +71,7 @@ public partial class MainWindow : Window
             var letter = kv.Key;
             var effective = GetEffectiveGroupConfigForSerial(letter);
             var parsedCk = LegacyParsing.TryParseClockList(effective.ClockNumbers ?? string.Empty);
-            if (parsedCk.ok && parsedCk.selected.Any(v => v))
+            if (parsedCk.Ok && parsedCk.Flags.Any(v => v))
             {
                 return true;
             }
@@ -85,16 +85,16 @@ public partial class MainWindow : Window
     {
         var effective = GetEffectiveGroupConfigForSerial(letter);
         var parsedCk = LegacyParsing.TryParseClockList(effective.ClockNumbers ?? string.Empty);
-        if (!parsedCk.ok)
+        if (!parsedCk.Ok)
         {
             return null;
         }
 
         // The returned ClockNumber is the index in the parsed selection array. Null means the list
         // did not parse or nothing is checked.
-        for (var i = 0; i < parsedCk.selected.Length; i++)
+        for (var i = 0; i < parsedCk.Flags.Length; i++)
         {
-            if (parsedCk.selected[i])
+            if (parsedCk.Flags[i])
             {
                 return new TransmissionTarget { GroupLetter = letter, ClockNumber = i };
             }

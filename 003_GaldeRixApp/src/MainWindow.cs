@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
@@ -60,6 +61,48 @@ public partial class MainWindow : Window
     private DateTime _noSerialTargetsHintUtc = DateTime.MinValue;
     private readonly Dictionary<string, byte> _pendingIrcByTarget = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, EthernetClockInventoryEntry> _ethernetInventoryCatalog = new(StringComparer.OrdinalIgnoreCase);
+    private readonly string _settingsFilePath;
+    private readonly string _lastComPortFilePath;
+    private readonly string _setupTemplatesPath;
+    private readonly string _ethernetProfilesPath;
+    private readonly string _ethernetInventoryPath;
+    private readonly string _presetFilePath;
+    private readonly string _messageBoardListPath;
+    private string? _activeComPort;
+    private string? _pendingComPort;
+    private int _mainTabIndex;
+    private CancellationTokenSource? _ethernetListenerCts;
+    private TransmissionTarget? _lastDisplayedTarget;
+    private bool _isApplyingSettings;
+    private bool _ethernetEditorDirty;
+    private bool _inMfgMode;
+    private bool _isRefreshingEthernetInventory;
+    private bool _isSwitchingGroup;
+    private bool _isUpdatingEthernetEditors;
+    private bool _isUpdatingPresetSelector;
+    private bool _lastBrightnessOnlyChecked;
+    private bool _msgBoardListDirty;
+    private bool _savedBrightnessOnly;
+    private bool _sendingNow;
+    private bool _suppressBrightnessOnlyTransitionEffects;
+    private bool _suppressComPortSelectionEvents;
+    private bool _suppressEthernetTokenGuard;
+    private bool _suppressMsgBoardRecentSync;
+    private bool _suppressPresetSearchRefresh;
+
+    private const string AppDataFolderName = "WELDAVIKGaldeRix.2";
+    private const string DefaultBrightnessPercent = "25";
+    private const int MessageBoardMaxRecentLines = 20;
+    private const string MfgSuffix = " Manufacturing Mode";
+    private const int SendNowBurstInterPacketGapMs = 100;
+    private const int EthernetRemoteActionGapMs = 100;
+    private const string EthernetWriteTokenAlphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+    private const string EthernetWriteTokenHeaderName = "X-Write-Token";
+    private const string EthernetHighImpactApprovalPhrase = "APPROVE";
+    private const string EthernetTokenClearApprovalPhrase = "CLEAR TOKEN";
+    private const string InstructionsUrl = "https://example.com/instructions";
+    private const string WarrantyUrl = "https://example.com/warranty";
+    private const string EulaUrl = "https://example.com/eula";
 
     public MainWindow()
     {
@@ -146,6 +189,9 @@ public partial class MainWindow : Window
         GroupLetter.ItemsSource = Enumerable.Range(0, 26).Select(i => ((char)('A' + i)).ToString()).ToArray();
         TimeZone.ItemsSource = LegacySelectionCatalog.TimeZoneDisplay;
         Daylight.ItemsSource = LegacySelectionCatalog.DaylightDisplay;
+        PresetQuickSelect.ItemTemplate = new FuncDataTemplate<PresetEntry>((_, _) => BuildPresetListRowTemplate());
+        EthernetInventoryListBox.ItemTemplate = new FuncDataTemplate<EthernetInventoryListItem>((_, _) => BuildSelectableDeviceRowTemplate());
+        SetupTemplateCombo.ItemTemplate = DisplayTextItemTemplate;
         // Groups must exist before the lookup of group A's clock numbers below.
         InitializeGroups();
 

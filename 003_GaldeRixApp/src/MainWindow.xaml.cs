@@ -19,12 +19,8 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Avalonia.Data;
-using GaldeRix.App.Models;
 using GaldeRix.Core.Models;
-using GaldeRix.Core.Protocol;
-using GaldeRix.Core.Serial;
 using GaldeRix.Core.Services;
-using GaldeRix.Infrastructure.Services;
 
 namespace GaldeRix.App;
 
@@ -237,7 +233,7 @@ public partial class MainWindow : Window
         {
             _isSwitchingGroup = false;
         }
-        RefreshPresetSelector(preserveSelection: !clearPresetSearchForGroupChange);
+        RefreshPresetSelector(preserveQuickSelection: !clearPresetSearchForGroupChange);
         RefreshPresetAssociationUi();
     }
 
@@ -722,7 +718,7 @@ public partial class MainWindow : Window
             var profilesDoc = await _settingsStore.LoadAsync(_ethernetProfilesPath, new EthernetConfigProfilesDocument());
             _ethernetProfiles = profilesDoc;
             RefreshEthernetConfigProfileCombo();
-            RefreshEthernetInventoryList(scrollSelectionIntoView: true);
+            RefreshEthernetInventoryList(overwriteEditorFields: true);
             RefreshPorts();
         }
         finally

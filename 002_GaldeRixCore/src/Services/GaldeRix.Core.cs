@@ -15,10 +15,10 @@ namespace GaldeRix.Core.Services
         /// Items are separated by commas, and each is a single clock number or an inclusive range
         /// "a-b". Plain spaces, and no other whitespace, may surround numbers and delimiters. Null
         /// and empty input are valid with no clocks set, and a trailing comma is accepted. On
-        /// failure the returned flags may already be partly filled, so read them only when isValid
+        /// failure the returned flags may already be partly filled, so read them only when Ok
         /// is true.
         /// </summary>
-        public static (bool isValid, bool[] flags, string message) TryParseClockList(string source)
+        public static (bool Ok, bool[] Flags, string Error) TryParseClockList(string source)
         {
             // The size must cover 0..MaxClockNumber. If MaxClockNumber is raised without resizing
             // this array, flags[clock] will throw.
