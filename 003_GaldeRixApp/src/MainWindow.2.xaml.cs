@@ -195,7 +195,7 @@ public partial class MainWindow {
             _isRefreshingEthernetInventory = false;
         }
 
-        RememberSelectedEthernetModules(Array.Empty<string>(), persist: true);
+        RememberSelectedEthernetModules(Array.Empty<string>(), persist: false);
         UpdateEthernetInventoryVisualStates();
     }
 
