@@ -28,10 +28,13 @@ public sealed class WindowSession : IDisposable
     public string ConfigHome { get; }
     public GaldeRix.App.MainWindow Window { get; private set; }
 
-    public WindowSession(string? configHome = null)
+    /// <param name="prepare">Runs on the settings folder before the window opens.</param>
+    public WindowSession(Action<string>? prepare = null)
     {
-        ConfigHome = configHome ?? Directory.CreateTempSubdirectory("galderix-ui-").FullName;
+        ConfigHome = Directory.CreateTempSubdirectory("galderix-ui-").FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+        Directory.CreateDirectory(SettingsFolder);
+        prepare?.Invoke(SettingsFolder);
         Window = Open();
     }
 
@@ -80,8 +83,7 @@ public sealed class WindowSession : IDisposable
         var until = DateTime.UtcNow.AddMilliseconds(ms);
         while (DateTime.UtcNow < until)
         {
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(10);
+            RunLoop(10);
         }
     }
 
@@ -96,11 +98,17 @@ public sealed class WindowSession : IDisposable
                 throw new TimeoutException("Condition not met in time.");
             }
 
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(20);
+            RunLoop(20);
         }
 
         Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Runs the UI loop (jobs and timers) for a few milliseconds.</summary>
+    private static void RunLoop(int ms)
+    {
+        using var cts = new CancellationTokenSource(ms);
+        Dispatcher.UIThread.MainLoop(cts.Token);
     }
 
     /// <summary>The dialog the window has open (an info, confirm or password dialog).</summary>
@@ -125,7 +133,7 @@ public sealed class WindowSession : IDisposable
     public string AcknowledgeInfo()
     {
         var dialog = Dialog();
-        var text = DialogText(dialog);
+        var text = dialog.GetLogicalDescendantsOfType<TextBlock>().First().Text ?? string.Empty;
         Answer(dialog, "OK");
         return text;
     }
@@ -139,6 +147,7 @@ public sealed class WindowSession : IDisposable
 
         Window.Close();
         Pump();
+        Directory.Delete(ConfigHome, recursive: true);
     }
 }
 
