@@ -563,6 +563,7 @@ public partial class MainWindow : Window
             ApplyEthernetApiValues(record, networkValues);
             record.LastSeenUtc = DateTimeOffset.UtcNow;
             UpsertEthernetModuleRecord(record, persistInventory: true);
+            ClearEthernetEditorDirtyState(record.MacAddress);
             RefreshEthernetInventoryList(true);
             _ethernetFormSourceDescription = BuildSelectedEthernetModulesPreview(new[] { record });
             UpdateEthernetFormSourcePreview();
