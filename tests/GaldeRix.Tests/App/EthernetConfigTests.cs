@@ -13,9 +13,7 @@ public class EthernetConfigTests
         bench.Discover(s);
         s.Click("MainTabConfigButton");
         s.Click("EthernetEnterMfgModeButton");
-        var dialog = s.Dialog();
-        dialog.FindControl<TextBox>("PasswordTextBox")!.Text = "zennevel";
-        s.Answer(dialog, "OK");
+        s.EnterPassword("zennevel");
         WindowSession.WaitFor(() => s.Get<Control>("EthernetConfigUnlockedBorder").IsVisible);
         return s;
     }
@@ -54,16 +52,12 @@ public class EthernetConfigTests
         Assert.False(s.Get<Control>("EthernetConfigUnlockedBorder").IsVisible);
 
         s.Click("EthernetEnterMfgModeButton");
-        var dialog = s.Dialog();
-        dialog.FindControl<TextBox>("PasswordTextBox")!.Text = "guess";
-        s.Answer(dialog, "OK");
+        s.EnterPassword("guess");
         WaitForStatus(s, "Incorrect manufacturing password.");
         Assert.False(s.Get<Control>("EthernetConfigUnlockedBorder").IsVisible);
 
         s.Click("EthernetEnterMfgModeButton");
-        dialog = s.Dialog();
-        dialog.FindControl<TextBox>("PasswordTextBox")!.Text = "zennevel";
-        s.Answer(dialog, "OK");
+        s.EnterPassword("zennevel");
         WindowSession.WaitFor(() => s.Get<Control>("EthernetConfigUnlockedBorder").IsVisible);
         Assert.False(s.Get<Control>("EthernetConfigLockedBorder").IsVisible);
         Assert.StartsWith("MFG mode is enabled.", s.Get<TextBlock>("EthernetConfigMfgStatusText").Text);

@@ -5,20 +5,6 @@ namespace GaldeRix.Tests.App;
 
 public class EthernetSendTests
 {
-    private static void SetGroup(WindowSession s, string letter, string clocks, int zone, int daylight, string text, string main)
-    {
-        s.Get<ComboBox>("GroupLetter").SelectedItem = letter;
-        WindowSession.Pump();
-        s.Type("GroupClockNumbers", clocks);
-        s.Get<ComboBox>("TimeZone").SelectedIndex = zone;
-        s.Get<ComboBox>("Daylight").SelectedIndex = daylight;
-        s.Type("TextDisplay", text);
-        s.Type("BrightnessPercent", main);
-        s.Type("LocationBrightnessPercent", "");
-        s.Click("ApplyButton");
-        Assert.StartsWith($"Applied group {letter}", s.Status);
-    }
-
     [AvaloniaFact]
     public void SendToClockQueuesEachRealGroupOnEveryCheckedModule()
     {
@@ -31,8 +17,8 @@ public class EthernetSendTests
         ModuleBench.Check(s, bench.Mac(0), bench.Mac(1));
         s.Click("MainTabTimeZoneButton");
         Assert.Contains("will use 2 checked modules", s.Get<TextBlock>("TimeZoneEthernetTargetHintText").Text);
-        SetGroup(s, "B", "40", 16, 1, "BRAVO", "");
-        SetGroup(s, "A", "1", 9, 31, "ALPHA", "30");
+        s.ApplyGroup("B", "40", 16, 1, "BRAVO", "");
+        s.ApplyGroup("A", "1", 9, 31, "ALPHA", "30");
         s.Click("SendNowButton");
         WindowSession.WaitFor(() => s.Status.StartsWith("Full Time Zone setup"));
 

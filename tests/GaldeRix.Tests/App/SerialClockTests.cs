@@ -16,29 +16,10 @@ public class SerialClockTests
         Assert.Equal($"Connected to {pair.ProgramEnd}.", s.Status);
     }
 
-    private static void SetGroup(WindowSession s, string letter, string clocks, int zone, int daylight, string text = "")
-    {
-        s.Get<ComboBox>("GroupLetter").SelectedItem = letter;
-        WindowSession.Pump();
-        s.Type("GroupClockNumbers", clocks);
-        s.Get<ComboBox>("TimeZone").SelectedIndex = zone;
-        s.Get<ComboBox>("Daylight").SelectedIndex = daylight;
-        s.Type("TextDisplay", text);
-        s.Click("ApplyButton");
-        Assert.StartsWith($"Applied group {letter}", s.Status);
-    }
-
     private static void PressKey(WindowSession s, Key key, KeyModifiers modifiers = KeyModifiers.None)
     {
         s.Window.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = modifiers });
         WindowSession.Pump();
-    }
-
-    private static void EnterPassword(WindowSession s, string password)
-    {
-        var dialog = s.Dialog();
-        dialog.FindControl<TextBox>("PasswordTextBox")!.Text = password;
-        s.Answer(dialog, "OK");
     }
 
     private static string Ascii(byte[] block) => Encoding.ASCII.GetString(block, 12, 20).Trim();
@@ -84,8 +65,8 @@ public class SerialClockTests
         s.Click("SendNowButton");
         Assert.Equal("No serial targets: every group with clocks uses Select for Time Zone or Daylight.", s.Status);
 
-        SetGroup(s, "C", "3,40", 16, 1, "CHARLIE");
-        SetGroup(s, "A", "1", 9, 31, "ALPHA");
+        s.ApplyGroup("C", "3,40", 16, 1, "CHARLIE");
+        s.ApplyGroup("A", "1", 9, 31, "ALPHA");
         s.Click("SendNowButton");
         var blocks = pair.TakeBlocks(3);
         Assert.Equal(new[] { 1, 3, 40 }, blocks.Select(b => (int)b[9]));
@@ -123,8 +104,8 @@ public class SerialClockTests
         using var pair = new SerialPair();
         using var s = Open(pair.ProgramEnd);
         Connect(s, pair);
-        SetGroup(s, "A", "1", 9, 31);
-        SetGroup(s, "B", "2", 9, 31);
+        s.ApplyGroup("A", "1", 9, 31);
+        s.ApplyGroup("B", "2", 9, 31);
 
         s.Get<CheckBox>("AutoSendCheckBox").IsChecked = true;
         Assert.Equal("Continuous send enabled (1s).", s.Status);
@@ -156,12 +137,12 @@ public class SerialClockTests
         Assert.Equal(0xAC, pair.TakeBlocks(1)[0][8]);
 
         PressKey(s, Key.F9);
-        EnterPassword(s, "wrong");
+        s.EnterPassword("wrong");
         WindowSession.WaitFor(() => s.Status == "Incorrect manufacturing password.");
         Assert.False(s.Get<Button>("MfgToggleHideButton").IsVisible);
 
         s.Click("EnterMfgButton");
-        EnterPassword(s, "zennevel");
+        s.EnterPassword("zennevel");
         WindowSession.WaitFor(() => s.Status == "Manufacturing mode enabled.");
         Assert.EndsWith(" Manufacturing Mode", s.Window.Title);
         s.Click("MfgToggleHideButton");

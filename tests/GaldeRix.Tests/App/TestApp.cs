@@ -111,6 +111,29 @@ public sealed class WindowSession : IDisposable
         Dispatcher.UIThread.MainLoop(cts.Token);
     }
 
+    /// <summary>Switches to the group, edits its fields as a user would and clicks Apply change.</summary>
+    public void ApplyGroup(string letter, string clocks, int zone, int daylight, string text = "", string main = "25")
+    {
+        Get<ComboBox>("GroupLetter").SelectedItem = letter;
+        Pump();
+        Type("GroupClockNumbers", clocks);
+        Get<ComboBox>("TimeZone").SelectedIndex = zone;
+        Get<ComboBox>("Daylight").SelectedIndex = daylight;
+        Type("TextDisplay", text);
+        Type("BrightnessPercent", main);
+        Type("LocationBrightnessPercent", "");
+        Click("ApplyButton");
+        Assert.StartsWith($"Applied group {letter}", Status);
+    }
+
+    /// <summary>Answers the manufacturing-mode password dialog.</summary>
+    public void EnterPassword(string password)
+    {
+        var dialog = Dialog();
+        dialog.FindControl<TextBox>("PasswordTextBox")!.Text = password;
+        Answer(dialog, "OK");
+    }
+
     /// <summary>The dialog the window has open (an info, confirm or password dialog).</summary>
     public Window Dialog(int timeoutMs = 8000)
     {
