@@ -159,8 +159,8 @@ public partial class MainWindow
             UpdateEthernetSingleDeviceActionState(GetSelectedEthernetModules().Count);
         };
         EthernetProfileIncludeNetworkCheckBox.IsCheckedChanged += (_, _) => EthernetEditorField_ValueChanged();
-        // A forced refresh is used because the set of visible modules changes even when the
-        // filters do not.
+        // The list and the form are refreshed because the set of visible modules changes even
+        // when the filters do not.
         EthernetShowHiddenCheckBox.IsCheckedChanged += (_, _) =>
         {
             RefreshEthernetInventoryList(overwriteEditorFields: true);
