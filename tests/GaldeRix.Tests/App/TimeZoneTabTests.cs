@@ -44,6 +44,11 @@ public class TimeZoneTabTests
         Assert.Equal("Brightness values must be empty or integers 0-99.", s.Status);
 
         s.Type("BrightnessPercent", "40");
+        s.Type("TextDisplay", "ABCDEFGHIJKLMNOPQRSTU");
+        s.Click("ApplyButton");
+        Assert.Equal("Text display can be at most 20 characters.", s.Status);
+
+        s.Type("TextDisplay", "LOBBY");
         s.Click("ApplyButton");
         Assert.Equal("Applied group A: clocks 1,30; zone 27, DST 30.", s.Status);
         Assert.Equal("00:01:30", s.Get<TextBox>("Duration").Text);
