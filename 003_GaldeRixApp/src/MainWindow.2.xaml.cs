@@ -214,10 +214,13 @@ public partial class MainWindow {
             _isRefreshingEthernetInventory = false;
         }
 
-        // persist: false skips the settings write; the remembered set becomes the modules
-        // checked in this view.
+        // Remembered modules outside the current view stay in the sticky set; persist: false
+        // skips the settings write.
         RememberSelectedEthernetModules(
-            _ethernetInventoryItems.Where(x => x.IsSelected).Select(x => x.MacAddress),
+            _stickySelectedEthernetMacs
+                .Where(mac => !_ethernetInventoryItems.Any(x => string.Equals(NormalizeEthernetMacKey(x.MacAddress), mac, StringComparison.OrdinalIgnoreCase)))
+                .Concat(_ethernetInventoryItems.Where(x => x.IsSelected).Select(x => x.MacAddress))
+                .ToList(),
             persist: false);
         UpdateEthernetInventoryVisualStates();
     }

@@ -66,6 +66,9 @@ public class EthernetInventoryTests
         s.Click("EthernetInventorySelectFilteredButton");
         Assert.Equal("1 checked | 1 visible", s.Get<TextBlock>("EthernetSelectionSummaryText").Text);
         s.Type("EthernetNameFilterTextBox", "");
+        s.Type("EthernetNameFilterTextBox", "module a");
+        s.Type("EthernetNameFilterTextBox", "");
+        Assert.Equal(bench.Mac(1), Assert.Single(ModuleBench.Items(s), i => i.IsSelected).MacAddress);
         s.Click("EthernetInventoryClearCheckedButton");
         Assert.Equal("0 checked | 3 visible", s.Get<TextBlock>("EthernetSelectionSummaryText").Text);
         s.Click("EthernetInventorySelectAllVisibleButton");
