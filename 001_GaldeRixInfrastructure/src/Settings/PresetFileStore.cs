@@ -129,6 +129,12 @@ public sealed class PresetFileStore
                 continue;
             }
 
+            // Rows shorter than the unnumbered form Name,TimeZone,Daylight,TextDisplay are skipped.
+            if (fields.Count < 4)
+            {
+                continue;
+            }
+
             // A leading number counts only when there are at least five fields. A four-field row
             // "5,Seoul,12,0" reads as name "5", zone 12, daylight 0.
             var hasLeadingPresetNumber = fields.Count >= 5 && int.TryParse(fields[0], out _);
@@ -144,7 +150,7 @@ public sealed class PresetFileStore
             var name = fields[nameIdx];
             var tzRaw = hasLeadingPresetNumber ? fields[2] : fields[1];
             var dlRaw = hasLeadingPresetNumber ? fields[3] : fields[2];
-            _ = hasLeadingPresetNumber ? fields[4] : fields[3];
+            var textDisplay = hasLeadingPresetNumber ? fields[4] : fields[3];
 
             if (!int.TryParse(tzRaw, out var tzSt) || !int.TryParse(dlRaw, out var dlSt))
             {
@@ -185,7 +191,7 @@ public sealed class PresetFileStore
                 Name = name,
                 TimeZoneIndex = tzIdx,
                 DaylightIndex = dlIdx,
-                TextDisplay = BuildPresetTextDisplay(name),
+                TextDisplay = textDisplay,
             });
         }
 

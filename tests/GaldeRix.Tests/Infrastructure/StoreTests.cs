@@ -34,6 +34,8 @@ public sealed class StoreTests : IDisposable
             "PresetNumber,PresetName,TimeZone,Daylight,TextDisplay\n" +
             "# comment\n" +
             "4,EASTERN,27,30,EASTERN\n" +
+            "BADROW\n" +
+            "Name,16\n" +
             "4,Other,27,30,x\n" +
             "5,eastern,27,30,x\n" +
             "Unnumbered,16,0,x\n" +
@@ -67,8 +69,8 @@ public sealed class StoreTests : IDisposable
 
         var loaded = await store.LoadAsync(path, 30, 40);
 
-        Assert.Equal(new[] { (1001, "Line break", 14, 1), (1002, "Quote \"Q\"", 9, 31) },
-            loaded.Select(p => (p.PresetNumber, p.Name, p.TimeZoneIndex, p.DaylightIndex)));
+        Assert.Equal(new[] { (1001, "Line break", 14, 1, ""), (1002, "Quote \"Q\"", 9, 31, "a,b") },
+            loaded.Select(p => (p.PresetNumber, p.Name, p.TimeZoneIndex, p.DaylightIndex, p.TextDisplay)));
     }
 
     [Fact]
