@@ -584,7 +584,11 @@ public partial class MainWindow
 
     private List<EthernetModuleRecord> GetEthernetActionTargets(bool allowBulk)
     {
-        return GetSelectedEthernetModules();
+        // With "Bulk apply to visible modules" ticked, every module in the filtered inventory list
+        // is a target; otherwise only the checked ones.
+        return allowBulk && (EthernetBulkApplyCheckBox.IsChecked ?? false)
+            ? _ethernetInventorySnapshot.ToList()
+            : GetSelectedEthernetModules();
     }
 
     /// <summary>

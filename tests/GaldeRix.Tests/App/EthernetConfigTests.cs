@@ -102,11 +102,14 @@ public class EthernetConfigTests
         WaitForStatus(s, "Ethernet NTP settings failed:");
         Assert.Equal("Ethernet NTP settings failed: Module rejected the request: bad_qi.", s.Status);
 
+        ModuleBench.Check(s, bench.Mac(0));
+        s.Get<CheckBox>("EthernetBulkApplyCheckBox").IsChecked = true;
         s.Type("EthernetQueryIntervalTextBox", "15");
         s.Click("EthernetApplyConfigButton");
         WaitForStatus(s, "NTP settings saved on 2 checked modules.");
-        Assert.Contains("config: NTP time.example.org, query interval 15 min", bench.Printed(1));
+        Assert.All(new[] { 0, 1 }, m => Assert.Contains("config: NTP time.example.org, query interval 15 min", bench.Printed(m)));
 
+        ModuleBench.Check(s, bench.Mac(0), bench.Mac(1));
         s.Click("EthernetRefreshStatusButton");
         WaitForStatus(s, "Refresh complete: 2 synced.");
         Assert.All(ModuleBench.Items(s), i => Assert.Equal((15, "time.example.org"), (i.Record.QueryIntervalMinutes, i.Record.NtpServer)));
