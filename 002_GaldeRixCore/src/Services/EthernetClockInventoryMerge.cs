@@ -53,8 +53,8 @@ public static class EthernetClockInventoryMerge
         // The side seen more recently is passed as incoming, so its non-blank fields win. Ties
         // favour incoming, and a missing time counts as the oldest.
         result.LastKnownRecord = (incomingSeen ?? DateTimeOffset.MinValue) >= (existingSeen ?? DateTimeOffset.MinValue)
-            ? MergeModuleRecord(existing.LastKnownRecord, CloneModuleRecord(incoming.LastKnownRecord, incomingSeen, mac))
-            : MergeModuleRecord(CloneModuleRecord(incoming.LastKnownRecord, incomingSeen, mac), existing.LastKnownRecord);
+            ? MergeModuleRecord(CloneModuleRecord(existing.LastKnownRecord, existingSeen, mac), CloneModuleRecord(incoming.LastKnownRecord, incomingSeen, mac))
+            : MergeModuleRecord(CloneModuleRecord(incoming.LastKnownRecord, incomingSeen, mac), CloneModuleRecord(existing.LastKnownRecord, existingSeen, mac));
 
         return result;
     }

@@ -19,13 +19,14 @@ public sealed class EthernetInventoryRegistry
         if (string.IsNullOrWhiteSpace(record.MacAddress))
             throw new ArgumentException("MAC address is required.", nameof(record));
 
-        if (_records.TryGetValue(record.MacAddress, out var existing))
+        var key = record.MacAddress.Trim();
+        if (_records.TryGetValue(key, out var existing))
         {
-            _records[record.MacAddress] = Merge(existing, record);
+            _records[key] = Merge(existing, record);
             return;
         }
 
-        _records[record.MacAddress] = Clone(record);
+        _records[key] = Clone(record);
     }
 
     /// <summary>
@@ -66,6 +67,7 @@ public sealed class EthernetInventoryRegistry
             StaticIp = source.StaticIp,
             StaticGateway = source.StaticGateway,
             StaticNetmask = source.StaticNetmask,
+            WriteTokenConfigured = source.WriteTokenConfigured,
             RemoteManagementEnabled = source.RemoteManagementEnabled,
             DisplayName = source.DisplayName,
             LastSeenUtc = source.LastSeenUtc,
@@ -73,7 +75,7 @@ public sealed class EthernetInventoryRegistry
 
     /// <summary>
     /// Non-blank incoming text wins as given, without trimming. Zero or negative numbers keep the
-    /// existing value, and RemoteManagementEnabled stays true once set.
+    /// existing value, and RemoteManagementEnabled and WriteTokenConfigured stay true once set.
     /// </summary>
     private static EthernetModuleRecord Merge(EthernetModuleRecord existing, EthernetModuleRecord incoming) =>
         new()
@@ -93,6 +95,7 @@ public sealed class EthernetInventoryRegistry
             StaticIp = Prefer(incoming.StaticIp, existing.StaticIp),
             StaticGateway = Prefer(incoming.StaticGateway, existing.StaticGateway),
             StaticNetmask = Prefer(incoming.StaticNetmask, existing.StaticNetmask),
+            WriteTokenConfigured = incoming.WriteTokenConfigured || existing.WriteTokenConfigured,
             RemoteManagementEnabled = incoming.RemoteManagementEnabled || existing.RemoteManagementEnabled,
             DisplayName = Prefer(incoming.DisplayName, existing.DisplayName),
             LastSeenUtc = incoming.LastSeenUtc ?? existing.LastSeenUtc,

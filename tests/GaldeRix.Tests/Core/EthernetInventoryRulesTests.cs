@@ -96,9 +96,9 @@ public class EthernetInventoryRulesTests
         var registry = new EthernetInventoryRegistry();
         var first = new EthernetModuleRecord { MacAddress = "aa", IpAddress = "10.0.0.1", NtpServer = "pool", LastSeenUtc = Seen };
         registry.Upsert(first);
-        registry.Upsert(new EthernetModuleRecord { MacAddress = "AA", IpAddress = "10.0.0.5", NtpServer = " " });
+        registry.Upsert(new EthernetModuleRecord { MacAddress = "AA", IpAddress = "10.0.0.5", NtpServer = " ", WriteTokenConfigured = true });
         registry.Upsert(new EthernetModuleRecord { MacAddress = "bb", LastSeenUtc = Seen.AddMinutes(1) });
-        registry.Upsert(new EthernetModuleRecord { MacAddress = "cc" });
+        registry.Upsert(new EthernetModuleRecord { MacAddress = "cc", WriteTokenConfigured = true });
         first.IpAddress = "changed";
 
         var list = registry.Snapshot();
@@ -106,6 +106,8 @@ public class EthernetInventoryRulesTests
         Assert.Equal(new[] { "bb", "AA", "cc" }, list.Select(x => x.MacAddress));
         Assert.Equal("10.0.0.5", list[1].IpAddress);
         Assert.Equal("pool", list[1].NtpServer);
+        Assert.True(list[1].WriteTokenConfigured);
+        Assert.True(list[2].WriteTokenConfigured);
         Assert.Throws<ArgumentException>(() => registry.Upsert(new EthernetModuleRecord()));
         registry.Remove(" BB ");
         Assert.Equal(2, registry.Snapshot().Count);
