@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
+using System.Security.Cryptography;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -17,6 +18,12 @@ namespace GaldeRix.App
         internal Button CancelButton;
         [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.3.0")]
         internal Button OkButton;
+
+        // Only a PBKDF2-SHA256 hash of the password is kept (hex, salt below, 100,000 rounds). The
+        // environment variable, where set, holds the hash of another password in its place.
+        private const string PasswordHashVariable = "GALDERIX_MFG_PASSWORD_HASH";
+        private const string DefaultPasswordHash = "0D94963BD381F40226CEEE6B0C69543F10BD23ABE4ED7B275BDDDA27354C175B";
+        private static readonly byte[] PasswordSalt = Convert.FromHexString("1F2057A36321E4915330164A03A328F5");
 
         public bool IsAuthorized { get; private set; }
 
@@ -59,7 +66,9 @@ namespace GaldeRix.App
         private void TryAuthorizeAndClose()
         {
             var pw = PasswordTextBox.Text ?? string.Empty;
-            IsAuthorized = string.Equals(pw, "zennevel", StringComparison.Ordinal);
+            var expected = Environment.GetEnvironmentVariable(PasswordHashVariable) ?? DefaultPasswordHash;
+            var hash = Convert.ToHexString(Rfc2898DeriveBytes.Pbkdf2(pw, PasswordSalt, 100_000, HashAlgorithmName.SHA256, 32));
+            IsAuthorized = string.Equals(hash, expected.Trim(), StringComparison.OrdinalIgnoreCase);
             Close();
         }
 

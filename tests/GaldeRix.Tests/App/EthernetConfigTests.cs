@@ -65,6 +65,22 @@ public class EthernetConfigTests
         s.Click("EthernetExitMfgModeButton");
         Assert.True(s.Get<Control>("EthernetConfigLockedBorder").IsVisible);
         Assert.False(s.Get<Control>("EthernetConfigUnlockedBorder").IsVisible);
+
+        // A hash in the environment replaces the built-in password ("rotated" here).
+        Environment.SetEnvironmentVariable("GALDERIX_MFG_PASSWORD_HASH", "dc7c2fe0d27814c900e6ac4906257fde5752974112eb88a682e913521675534f");
+        try
+        {
+            s.Click("EthernetEnterMfgModeButton");
+            s.EnterPassword("zennevel");
+            WaitForStatus(s, "Incorrect manufacturing password.");
+            s.Click("EthernetEnterMfgModeButton");
+            s.EnterPassword("rotated");
+            WindowSession.WaitFor(() => s.Get<Control>("EthernetConfigUnlockedBorder").IsVisible);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GALDERIX_MFG_PASSWORD_HASH", null);
+        }
     }
 
     [AvaloniaFact]
