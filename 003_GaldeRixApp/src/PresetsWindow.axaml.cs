@@ -415,8 +415,14 @@ public partial class PresetsWindow : Window
 
             // An existing entry matches on either the number or the name, and the first match
             // wins. It is overwritten completely, including its number. A later row in the same
-            // file can match an entry added by an earlier row.
+            // file can match an entry added by an earlier row. A row whose number and name belong
+            // to two different entries is skipped, so no number or name is used twice.
             PresetEntry? existing = _presets.FirstOrDefault(x => x.PresetNumber == item.PresetNumber || string.Equals(x.Name, importName, StringComparison.OrdinalIgnoreCase));
+            if (existing != null && _presets.Any(x => !ReferenceEquals(x, existing) && (x.PresetNumber == item.PresetNumber || string.Equals(x.Name, importName, StringComparison.OrdinalIgnoreCase))))
+            {
+                continue;
+            }
+
             if (existing == null)
             {
                 _presets.Add(new PresetEntry
@@ -546,7 +552,7 @@ public partial class PresetsWindow : Window
             {
                 PresetNameComboBox.SelectedItem = restored;
             }
-            else if (_visiblePresets.Count > 0)
+            else if (_visiblePresets.Count > 0 && !_editingNew)
             {
                 PresetNameComboBox.SelectedIndex = 0;
             }
@@ -568,7 +574,7 @@ public partial class PresetsWindow : Window
             return;
         }
 
-        // While a new entry is being added, the typed values stay even when no row matches.
+        // While a new entry is being added, no row is selected and the typed values stay.
         // Otherwise the form is cleared to match the empty selection.
         if (!_editingNew)
         {

@@ -128,6 +128,11 @@ public class TimeZoneTabTests
         Press("AddNewButton");
         Part<TextBox>("PresetNameText").Text = "Spare";
         Part<ComboBox>("TimeZoneCombo").SelectedIndex = 3;
+        Part<TextBox>("PresetSearchTextBox").Text = "Tok";
+        WindowSession.Pump();
+        Assert.Equal("Spare", Part<TextBox>("PresetNameText").Text);
+        Part<TextBox>("PresetSearchTextBox").Text = string.Empty;
+        WindowSession.Pump();
         Press("SaveButton");
         Assert.Equal(new[] { "Tokyo", "Spare" }, Part<ComboBox>("PresetNameComboBox").Items.Cast<PresetEntry>().Select(p => p.Name));
 
