@@ -171,11 +171,6 @@ public partial class MainWindow
         }
 
         var record = selectedModules[0];
-        var controlWarning = BuildEthernetControlWarning(record);
-        var modeNote = controlWarning.Length > 0 ? " | Warning: " + controlWarning : string.Empty;
-        ApplyEthernetSelectionContext(
-            $"{GetEffectiveEthernetDisplayName(record)}{(string.IsNullOrWhiteSpace(GetEffectiveEthernetSiteLabel(record)) ? string.Empty : " | " + GetEffectiveEthernetSiteLabel(record))} | IP {record.IpAddress} | MAC {record.MacAddress} | sync {record.SyncState}{(IsEthernetModuleHidden(record) ? " | hidden" : string.Empty)}{modeNote}",
-            warning: controlWarning.Length > 0);
         SetEthernetMetadataEditorsEnabled(true);
 
         // Loads this module's values unless the pending edits already belong to it.
@@ -194,6 +189,12 @@ public partial class MainWindow
             _ethernetFormSourceDescription = BuildSelectedEthernetModulesPreview(selectedModules);
             UpdateEthernetFormSourcePreview();
         }
+        // The warning reads the editor after this module's values are loaded into it.
+        var controlWarning = BuildEthernetControlWarning(record);
+        var modeNote = controlWarning.Length > 0 ? " | Warning: " + controlWarning : string.Empty;
+        ApplyEthernetSelectionContext(
+            $"{GetEffectiveEthernetDisplayName(record)}{(string.IsNullOrWhiteSpace(GetEffectiveEthernetSiteLabel(record)) ? string.Empty : " | " + GetEffectiveEthernetSiteLabel(record))} | IP {record.IpAddress} | MAC {record.MacAddress} | sync {record.SyncState}{(IsEthernetModuleHidden(record) ? " | hidden" : string.Empty)}{modeNote}",
+            warning: controlWarning.Length > 0);
         UpdateEthernetConfigModeUi();
         UpdateContextTransportStatus();
     }
