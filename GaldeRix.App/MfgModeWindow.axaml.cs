@@ -1,24 +1,15 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 
 namespace GaldeRix.App
 {
-    public class MfgModeWindow : Window
+    public partial class MfgModeWindow : Window
     {
-        [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.3.0")]
-        internal TextBox PasswordTextBox;
-        [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.3.0")]
-        internal Button CancelButton;
-        [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.3.0")]
-        internal Button OkButton;
-
         // Only a PBKDF2-SHA256 hash of the password is kept (hex, salt below, 100,000 rounds). The
         // environment variable, where set, holds the hash of another password in its place.
         private const string PasswordHashVariable = "GALDERIX_MFG_PASSWORD_HASH";
@@ -70,21 +61,6 @@ namespace GaldeRix.App
             var hash = Convert.ToHexString(Rfc2898DeriveBytes.Pbkdf2(pw, PasswordSalt, 100_000, HashAlgorithmName.SHA256, 32));
             IsAuthorized = string.Equals(hash, expected.Trim(), StringComparison.OrdinalIgnoreCase);
             Close();
-        }
-
-        [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.1.3.0")]
-        [ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
-
-            global::Avalonia.Controls.INameScope __nameScope = Avalonia.Controls.NameScopeExtensions.FindNameScope((global::Avalonia.LogicalTree.ILogical)this);
-            PasswordTextBox = (object)__nameScope != null ? global::Avalonia.Controls.NameScopeExtensions.Find<Avalonia.Controls.TextBox>(__nameScope, "PasswordTextBox") : null;
-            CancelButton = (object)__nameScope != null ? global::Avalonia.Controls.NameScopeExtensions.Find<Avalonia.Controls.Button>(__nameScope, "CancelButton") : null;
-            OkButton = (object)__nameScope != null ? global::Avalonia.Controls.NameScopeExtensions.Find<Avalonia.Controls.Button>(__nameScope, "OkButton") : null;
         }
     }
 }
