@@ -369,7 +369,7 @@ public partial class MainWindow
         };
     }
 
-    private (string Status, string Foreground, string Border, string Background) GetEthernetStatusVisuals(EthernetModuleRecord record)
+    private (string Status, string BadgeBackground, string BadgeForeground, string CardBackground) GetEthernetStatusVisuals(EthernetModuleRecord record)
     {
         // A status recorded by an explicit refresh overrides both the published sync state and the
         // age checks below.

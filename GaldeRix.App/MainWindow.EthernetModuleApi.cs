@@ -497,7 +497,7 @@ public partial class MainWindow : Window
             // Read before the request, because SetEthernetRefreshStatus overwrites the state this
             // comparison depends on.
             var wasOffline = string.Equals(
-                GetEthernetStatusVisuals(record).Item1,
+                GetEthernetStatusVisuals(record).Status,
                 "Offline",
                 StringComparison.OrdinalIgnoreCase);
             try

@@ -159,7 +159,7 @@ public partial class MainWindow
     /// </summary>
     private void MergeLegacySettingsModulesIntoInventoryCatalog(EthernetSettings ethernet)
     {
-        var any = false;
+        var changed = false;
         foreach (var pair in ethernet.Modules)
         {
             if (string.IsNullOrWhiteSpace(pair.Key) || pair.Value is null)
@@ -182,20 +182,20 @@ public partial class MainWindow
                 !string.IsNullOrWhiteSpace(pair.Value.FriendlyName))
             {
                 entry.FriendlyName = pair.Value.FriendlyName.Trim();
-                any = true;
+                changed = true;
             }
 
             if (string.IsNullOrWhiteSpace(entry.SiteLabel) &&
                 !string.IsNullOrWhiteSpace(pair.Value.SiteLabel))
             {
                 entry.SiteLabel = pair.Value.SiteLabel.Trim();
-                any = true;
+                changed = true;
             }
 
             if (!entry.Hidden && pair.Value.Hidden)
             {
                 entry.Hidden = true;
-                any = true;
+                changed = true;
             }
 
             if (string.IsNullOrWhiteSpace(entry.WriteToken) &&
@@ -203,11 +203,11 @@ public partial class MainWindow
             {
                 entry.WriteToken = pair.Value.WriteToken.Trim();
                 entry.WriteTokenUpdatedUtc = pair.Value.WriteTokenUpdatedUtc;
-                any = true;
+                changed = true;
             }
         }
 
-        if (any)
+        if (changed)
         {
             SyncAllMetadataFromInventoryCatalog();
             PersistEthernetInventorySync();

@@ -80,9 +80,9 @@ public partial class MainWindow : Window
         SyncCurrentGroupLetterFromUi();
         var draft = CaptureCurrentState();
         draft.GroupLetter = _currentGroupLetter;
-        if (draft.TextDisplay.Length > MessageBoardMaxRecentLines)
+        if (draft.TextDisplay.Length > LegacyParsing.MaxTextDisplayLength)
         {
-            StatusText.Text = $"Text display can be at most {MessageBoardMaxRecentLines} characters.";
+            StatusText.Text = $"Text display can be at most {LegacyParsing.MaxTextDisplayLength} characters.";
             return;
         }
         var clockParsed = LegacyParsing.TryParseClockList(draft.ClockNumbers);

@@ -277,7 +277,7 @@ public partial class MainWindow : Window
         foreach (var record in records)
         {
             var entry = GetEthernetInventoryEntry(record.MacAddress);
-            var status = GetEthernetStatusVisuals(record).Item1;
+            var status = GetEthernetStatusVisuals(record).Status;
             // Last-seen is written in UTC using the round-trip "O" format. A missing value becomes
             // an empty cell.
             var lastSeen = record.LastSeenUtc?.UtcDateTime.ToString("O") ?? string.Empty;

@@ -28,13 +28,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Trims the name and caps it at MessageBoardMaxRecentLines characters. A longer name keeps
-    /// only its leading characters, and null yields an empty string.
+    /// Trims the name and caps it at LegacyParsing.MaxTextDisplayLength characters. A longer name
+    /// keeps only its leading characters, and null yields an empty string.
     /// </summary>
     private static string BuildPresetTextDisplay(string presetName)
     {
         var normalized = (presetName ?? string.Empty).Trim();
-        return normalized.Length <= MessageBoardMaxRecentLines ? normalized : normalized[..MessageBoardMaxRecentLines];
+        return normalized.Length <= LegacyParsing.MaxTextDisplayLength ? normalized : normalized[..LegacyParsing.MaxTextDisplayLength];
     }
 
     /// <summary>
@@ -247,16 +247,16 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Non-blank saved text wins; otherwise the text comes from the name. Both are capped at the
-    /// same MessageBoardMaxRecentLines characters.
+    /// same LegacyParsing.MaxTextDisplayLength characters.
     /// </summary>
     private static string ResolvePresetDisplayText(PresetEntry preset)
     {
         var savedText = NormalizePresetText(preset.TextDisplay);
         if (savedText.Length > 0)
         {
-            return savedText.Length <= MessageBoardMaxRecentLines
+            return savedText.Length <= LegacyParsing.MaxTextDisplayLength
                 ? savedText
-                : savedText[..MessageBoardMaxRecentLines];
+                : savedText[..LegacyParsing.MaxTextDisplayLength];
         }
 
         return BuildPresetTextDisplay(preset.Name ?? string.Empty);

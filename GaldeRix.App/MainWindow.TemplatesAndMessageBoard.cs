@@ -293,11 +293,11 @@ public partial class MainWindow {
             $"sync {(string.IsNullOrWhiteSpace(record.SyncState) ? "--" : record.SyncState)} | " +
             $"seen {lastSeen} UTC";
         item.DetailLine = string.Empty;
-        item.StatusLabel = statusVisuals.Item1;
-        item.StatusBadgeBackground = statusVisuals.Item2;
-        item.StatusBadgeForeground = statusVisuals.Item3;
+        item.StatusLabel = statusVisuals.Status;
+        item.StatusBadgeBackground = statusVisuals.BadgeBackground;
+        item.StatusBadgeForeground = statusVisuals.BadgeForeground;
         // Selection overrides the status colour of the card and its border.
-        item.CardBackground = item.IsSelected ? "#DDEEFF" : statusVisuals.Item4;
+        item.CardBackground = item.IsSelected ? "#DDEEFF" : statusVisuals.CardBackground;
         item.CardBorderBrush = item.IsSelected ? "#1474B4" : "#D3DAE4";
     }
 
@@ -771,16 +771,16 @@ public partial class MainWindow {
             return userPresets;
         }
 
-        var root1 = Directory.GetCurrentDirectory();
+        var currentDirectory = Directory.GetCurrentDirectory();
         var candidates = new[]
         {
-            Path.Combine(root1, "WELDAVIKZenneVel-Presets.csv"),
-            Path.Combine(root1, "..", "WELDAVIKZenneVel-Presets.csv"),
-            Path.Combine(root1, "..", "..", "WELDAVIKZenneVel-Presets.csv"),
+            Path.Combine(currentDirectory, "WELDAVIKZenneVel-Presets.csv"),
+            Path.Combine(currentDirectory, "..", "WELDAVIKZenneVel-Presets.csv"),
+            Path.Combine(currentDirectory, "..", "..", "WELDAVIKZenneVel-Presets.csv"),
             Path.Combine(AppContext.BaseDirectory, "Assets", "WELDAVIKZenneVel-Presets.csv"),
             Path.Combine(AppContext.BaseDirectory, "WELDAVIKZenneVel-Presets.csv"),
-            Path.Combine(root1, "WELDAVIKZenneVel-Presets.txt"),
-            Path.Combine(root1, "..", "WELDAVIKZenneVel-Presets.txt"),
+            Path.Combine(currentDirectory, "WELDAVIKZenneVel-Presets.txt"),
+            Path.Combine(currentDirectory, "..", "WELDAVIKZenneVel-Presets.txt"),
             Path.Combine(AppContext.BaseDirectory, "WELDAVIKZenneVel-Presets.txt")
         };
         foreach (var candidateRaw in candidates)

@@ -586,15 +586,15 @@ public partial class MainWindow : Window
             TransmissionTarget target;
             if (_inMfgMode)
             {
-                var modTarget = GetMfgLockedTarget();
-                if (modTarget == null)
+                var mfgTarget = GetMfgLockedTarget();
+                if (mfgTarget == null)
                 {
                     ShowThrottledNoSerialTargets(
                         "MFG: pick at least one clock in Group Clock Numbers for the current group.");
                     return;
                 }
 
-                target = modTarget;
+                target = mfgTarget;
                 // The cursor is aligned to the locked target's position, so rotation continues
                 // from that clock once MFG mode ends. An empty list or a target missing from it
                 // falls back to slot 0.

@@ -216,10 +216,10 @@ public sealed class PresetFileStore
                 // Values are written as wire codes and no SchemaVersion=2 line is written, so
                 // LoadAsync reads them back as codes.
                 var tzCode = LegacySelectionCatalog.ResolveTimeZoneCode(p.TimeZoneIndex);
-                var zoneCode = LegacySelectionCatalog.ResolveDaylightCode(p.DaylightIndex);
+                var daylightCode = LegacySelectionCatalog.ResolveDaylightCode(p.DaylightIndex);
                 // Line breaks become spaces and quotes are doubled, so SplitCsvLine restores the
                 // text. For example, a"b is written as "a""b".
-                return $"{p.PresetNumber},\"{EscapeQuotes(SanitizeSingleLine(p.Name))}\",{tzCode},{zoneCode},\"{EscapeQuotes(SanitizeSingleLine(p.TextDisplay))}\"";
+                return $"{p.PresetNumber},\"{EscapeQuotes(SanitizeSingleLine(p.Name))}\",{tzCode},{daylightCode},\"{EscapeQuotes(SanitizeSingleLine(p.TextDisplay))}\"";
             })
             .ToArray();
 
