@@ -172,7 +172,7 @@ public partial class MainWindow : Window
         }
 
         var defaultClockNumber = letter - 'A' + 1; // A->1, B->2, ... Z->26
-        if (defaultClockNumber is < 0 or > 99)
+        if (defaultClockNumber is < LegacyParsing.MinClockNumber or > LegacyParsing.MaxClockNumber)
         {
             return;
         }

@@ -262,17 +262,12 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The header order must match the fields array below, with 20 columns each.
+    /// The HeaderLine column order must match the fields array below, with 20 columns each.
     /// </summary>
     private string BuildEthernetInventoryCsv(IReadOnlyList<EthernetModuleRecord> records)
     {
         var builder = new StringBuilder();
-        builder.AppendLine(string.Join(",", new[]
-        {
-            "FriendlyName", "SiteLabel", "Status", "LastSeenUtc", "MacAddress", "IpAddress", "IpMode",
-            "FirmwareVersion", "ProductMode", "SyncState", "NtpServer", "QueryIntervalMinutes", "PublishIp",
-            "PublishPort", "StaticIp", "StaticGateway", "StaticNetmask", "CurrentGateway", "CurrentNetmask", "Hidden"
-        }));
+        builder.AppendLine(EthernetClockInventoryCsv.HeaderLine);
 
         foreach (var record in records)
         {

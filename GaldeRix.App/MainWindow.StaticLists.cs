@@ -37,8 +37,8 @@ public partial class MainWindow : Window
     private static readonly PresetEntry PresetDropdownSearchSpacer = CreatePresetDropdownSearchSpacer();
     private static readonly string[] EthernetTransferTargets =
     [
-        "Clock inventory (JSON)",
-        "Clock inventory (CSV)"
+        InventoryJsonTarget,
+        InventoryCsvTarget
     ];
     private void EthernetEditorField_ValueChanged()
     {

@@ -19,6 +19,7 @@ using Avalonia.Threading;
 using GaldeRix.Core;
 using GaldeRix.Core.Models;
 using GaldeRix.Core.Services;
+using GaldeRix.Infrastructure.Transport;
 
 namespace GaldeRix.App;
 
@@ -310,7 +311,7 @@ public partial class MainWindow : Window
             var portName = _serialTransport.CurrentPortName ?? "Connected";
             // The serial rate shown is always 9600. The port name falls back to "Connected" when
             // it is unknown.
-            TransportStatusText.Text = $"Serial: {portName} @ {9600}";
+            TransportStatusText.Text = $"Serial: {portName} @ {SerialClockTransport.DefaultBaudRate}";
         }
         else
         {

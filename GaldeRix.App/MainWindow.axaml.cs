@@ -327,7 +327,7 @@ public partial class MainWindow : Window
             }
 
             // The rate is fixed at 9600, matching the 9600 8N1 described in the serial help.
-            _serialTransport.Connect(port, 9600);
+            _serialTransport.Connect(port, SerialClockTransport.DefaultBaudRate);
             ConnectPortButton.Content = "Disconnect";
             UpdateContextTransportStatus();
             StatusText.Text = $"Connected to {port}.";

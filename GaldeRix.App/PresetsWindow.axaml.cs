@@ -20,7 +20,7 @@ namespace GaldeRix.App;
 public partial class PresetsWindow : Window
 {
     private const string CsvTypeName = "CSV Files";
-    private const int TextDisplayMaxLength = 20;
+    private const int TextDisplayMaxLength = LegacyParsing.MaxTextDisplayLength;
 
     private bool _suppressSelectionEvent;
     private bool _editingNew;

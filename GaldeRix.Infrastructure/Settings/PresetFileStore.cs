@@ -353,11 +353,11 @@ public sealed class PresetFileStore
     private static string BuildPresetTextDisplay(string presetName)
     {
         var normalized = presetName.Trim();
-        if (normalized.Length <= 20)
+        if (normalized.Length <= LegacyParsing.MaxTextDisplayLength)
         {
             return normalized;
         }
 
-        return normalized[..20];
+        return normalized[..LegacyParsing.MaxTextDisplayLength];
     }
 }
