@@ -712,11 +712,9 @@ public partial class MainWindow : Window
             SyncAllMetadataFromInventoryCatalog();
             SeedLiveRegistryFromInventoryCatalog();
             await RefreshPresetSelectorAsync();
-            var templatesDoc = await _settingsStore.LoadAsync(_setupTemplatesPath, new SetupTemplatesDocument());
-            _setupTemplates = templatesDoc;
+            _setupTemplates = await _settingsStore.LoadAsync(_setupTemplatesPath, new SetupTemplatesDocument());
             RefreshSetupTemplateCombo();
-            var profilesDoc = await _settingsStore.LoadAsync(_ethernetProfilesPath, new EthernetConfigProfilesDocument());
-            _ethernetProfiles = profilesDoc;
+            _ethernetProfiles = await _settingsStore.LoadAsync(_ethernetProfilesPath, new EthernetConfigProfilesDocument());
             RefreshEthernetConfigProfileCombo();
             RefreshEthernetInventoryList(overwriteEditorFields: true);
             RefreshPorts();

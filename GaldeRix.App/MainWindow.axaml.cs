@@ -762,8 +762,6 @@ public partial class MainWindow : Window
                 return;
             }
 
-            var gapMs = SendNowBurstInterPacketGapMs;
-
             for (var i = 0; i < _sendTargets.Count; i++)
             {
                 var target = _sendTargets[i];
@@ -774,7 +772,7 @@ public partial class MainWindow : Window
                 {
                     // Delays go only between packets, never after the last one. With 4 targets
                     // there are 3 gaps.
-                    await Task.Delay(gapMs);
+                    await Task.Delay(SendNowBurstInterPacketGapMs);
                 }
             }
 
