@@ -202,8 +202,8 @@ public partial class MainWindow
         string publishIp,
         string publishPort)
     {
-        // All six pairs are always sent, including empty strings and the static fields in DHCP
-        // mode.
+        // All six pairs are passed, the static fields in DHCP mode included; BuildEthernetQuery
+        // leaves out those that are blank.
         var query = BuildProtectedEthernetQuery(target,
         [
             new KeyValuePair<string, string>("mode", mode),

@@ -755,7 +755,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Schema 2: catalog pick-list indices differ from <see cref="LegacySelectionCatalog.TimeZoneLooseIndexToStockLine"/> loose row
+    /// Schema 2: catalog pick-list indices differ from the catalog core lists' loose row
     /// indices (catalog index = loose index + 1). Older app builds stored catalog indices as if they were loose row indices.
     /// </summary>
     private static void MigrateCatalogIndicesInSettings(AppSettings settings)

@@ -78,7 +78,7 @@ public sealed class SerialClockTransport : IClockTransport, IDisposable
         }
         catch (InvalidOperationException)
         {
-            // 포트 닫히는 경합에서 ReadExisting 실패 가능 — 무시.
+            // ReadExisting can fail while the port is being closed; that race is ignored.
         }
     }
 
