@@ -654,8 +654,8 @@ public partial class MainWindow : Window
 
                 // MAC keys are normalized so different spellings share one entry. A later
                 // duplicate overwrites an earlier one.
-                var nk = NormalizeEthernetMacKey(kv.Key);
-                _ethernetInventoryCatalog[nk] = EthernetClockInventoryMerge.CloneEntry(nk, kv.Value);
+                var macKey = NormalizeEthernetMacKey(kv.Key);
+                _ethernetInventoryCatalog[macKey] = EthernetClockInventoryMerge.CloneEntry(macKey, kv.Value);
             }
 
             // A non-positive stored port shows 9100.

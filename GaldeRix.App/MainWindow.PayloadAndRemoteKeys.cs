@@ -407,13 +407,13 @@ public partial class MainWindow : Window
         }
 
         RebuildSendTargets();
-        var t = GetMfgLockedTarget();
-        if (t is null)
+        var target = GetMfgLockedTarget();
+        if (target is null)
         {
             return;
         }
 
-        var key = BuildTargetKey(t.GroupLetter, t.ClockNumber);
+        var key = BuildTargetKey(target.GroupLetter, target.ClockNumber);
         // This resolves the same target as QueueIrcForDisplayedClock. If that key has already been
         // consumed by another send, nothing is sent.
         if (!_pendingIrcByTarget.ContainsKey(key))
@@ -426,9 +426,9 @@ public partial class MainWindow : Window
             _sendingNow = true;
             var timeOnly = UseTimeOnlyAddressingForWire();
             // ClockNumber is cast to byte, so values above 255 wrap.
-            var payload = BuildPayload(t.GroupLetter, (byte)t.ClockNumber, timeOnly);
+            var payload = BuildPayload(target.GroupLetter, (byte)target.ClockNumber, timeOnly);
             await _serialTransport.SendAsync(payload);
-            ShowStatus($"Remote key sent immediately to clock {t.ClockNumber} (group {t.GroupLetter}).", 1800, overrideHold: true);
+            ShowStatus($"Remote key sent immediately to clock {target.ClockNumber} (group {target.GroupLetter}).", 1800, overrideHold: true);
         }
         catch (Exception ex)
         {

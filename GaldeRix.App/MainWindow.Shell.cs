@@ -111,8 +111,8 @@ public partial class MainWindow : Window
                 if (restoreIndex >= 0 && restoreIndex < _filteredPresetOptions.Count
                     && !_filteredPresetOptions[restoreIndex].IsPresetListSpacer)
                 {
-                    var e = _filteredPresetOptions[restoreIndex];
-                    PresetQuickSelect.SelectedItem = e;
+                    var match = _filteredPresetOptions[restoreIndex];
+                    PresetQuickSelect.SelectedItem = match;
                     PresetQuickSelect.SelectedIndex = restoreIndex;
                 }
                 else
